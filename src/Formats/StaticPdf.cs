@@ -1258,49 +1258,55 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			// BUG TT10518 - I do wish there was a better way of determining 'Illustration' other than actual string evaluation
 			if (bitmap.Tag is string s && s == "Illustration")
 			{
-				var bitmapImage = new BitmapImage();
-
-				using (var memStream = new MemoryStream())
-				{
-					bitmap.Save(memStream, System.Drawing.Imaging.ImageFormat.Png);
-					memStream.Position = 0;
-
-					bitmapImage.BeginInit();
-					bitmapImage.StreamSource = memStream;
-					bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
-					bitmapImage.EndInit();
-				}
-
-				var greyScaleImage = new FormatConvertedBitmap();
-
-				greyScaleImage.BeginInit();
-
-				//This is an important step - see https://stackoverflow.com/questions/38109797/wpf-jpegbitmapdecoder-losing-image-pixels-at-narrow-image-edges
-				bitmapImage.DecodePixelWidth = bitmap.Width;
-				greyScaleImage.Source = bitmapImage;
-				greyScaleImage.DestinationFormat = System.Windows.Media.PixelFormats.Gray4;
-
-				greyScaleImage.EndInit();
-
-				using (var memStream = new MemoryStream())
-				{
-					// Create encoder with desired output format.
-					// For example, if you had a .jpg image, you'd create a JpegBitmapEncoder here.
-					var encoder = new PngBitmapEncoder();
-
-					// Specify the image source
-					encoder.Frames.Add(BitmapFrame.Create(greyScaleImage)); // converting to BitmapFrame is important
-
-					// Save the image to the memory stream
-					encoder.Save(memStream);
-
-					// Move the stream pointer to the start to be reread by the PngImageData
-					memStream.Seek(0, SeekOrigin.Begin);
-					return new Image(new PngImageData(memStream), 0, 0, ratio);
-				}
+				return ConstructGreyScaleCellImage(bitmap, ratio);
 			}
 
 			return new Image(bitmap, 0, 0, ratio);
+		}
+
+		// Names WPF types, so it is a method of its own: a runtime without WPF can still build plain image cells.
+		private static Image ConstructGreyScaleCellImage(Bitmap bitmap, float ratio)
+		{
+			var bitmapImage = new BitmapImage();
+
+			using (var memStream = new MemoryStream())
+			{
+				bitmap.Save(memStream, System.Drawing.Imaging.ImageFormat.Png);
+				memStream.Position = 0;
+
+				bitmapImage.BeginInit();
+				bitmapImage.StreamSource = memStream;
+				bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+				bitmapImage.EndInit();
+			}
+
+			var greyScaleImage = new FormatConvertedBitmap();
+
+			greyScaleImage.BeginInit();
+
+			//This is an important step - see https://stackoverflow.com/questions/38109797/wpf-jpegbitmapdecoder-losing-image-pixels-at-narrow-image-edges
+			bitmapImage.DecodePixelWidth = bitmap.Width;
+			greyScaleImage.Source = bitmapImage;
+			greyScaleImage.DestinationFormat = System.Windows.Media.PixelFormats.Gray4;
+
+			greyScaleImage.EndInit();
+
+			using (var memStream = new MemoryStream())
+			{
+				// Create encoder with desired output format.
+				// For example, if you had a .jpg image, you'd create a JpegBitmapEncoder here.
+				var encoder = new PngBitmapEncoder();
+
+				// Specify the image source
+				encoder.Frames.Add(BitmapFrame.Create(greyScaleImage)); // converting to BitmapFrame is important
+
+				// Save the image to the memory stream
+				encoder.Save(memStream);
+
+				// Move the stream pointer to the start to be reread by the PngImageData
+				memStream.Seek(0, SeekOrigin.Begin);
+				return new Image(new PngImageData(memStream), 0, 0, ratio);
+			}
 		}
 
 		private static string GetInterpretedValueForSimpleTemplateField(ICadProduct product, QueryJsParser parser, string fieldName, string value, QueryJsInterpreter interpreter)

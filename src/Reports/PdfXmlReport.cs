@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 
-using Selmevex.Core.Component.Cad.Serialization.XmlProxy;
 using Selmevex.Core.Component.Render.Implementation.Toolkits;
 using Selmevex.Core.Framework.Documents;
-using Selmevex.Core.Framework.ImportExport;
 using Selmevex.Core.Framework.Utility;
 
 namespace Selmevex.Core.Component.Cad.Implementation.Formats

@@ -9,22 +9,17 @@ using System.Xml.Schema;
 using Selmevex.Core.Component.Cad.Implementation.FormatUtility;
 
 using Selmevex.Core.Framework.Utility;
-using Selmevex.Core.Framework.Utility.Ascii;
 using Selmevex.Core.Framework.Utility.Math;
 using Selmevex.Core.Component.Cad.Implementation.Formats;
-using Selmevex.Core.Framework.Validation;
 using Selmevex.Core.Framework;
 using Kernel = Selmevex.Core.Framework.Kernel;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Assembly;
-using Selmevex.Core.Framework.BodyStructure;
 using Selmevex.Core.Framework.Attributes;
 using Selmevex.Core.Framework.Preferences;
 using Selmevex.Core.Framework.Formats;
 using Selmevex.Core.Component.Cad.Implementation.Documents;
-using Selmevex.Core.Component.Pmi.Implementation.Pmi;
 using Selmevex.Core.Framework.Kernel;
-using Selmevex.Core.Framework.ObserverUtility;
 using Selmevex.Core.Component.Render.Implementation.Toolkits;
 using System.Linq;
 

@@ -36,7 +36,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 };
             }
 
-            var outArgs = new CoreOutputArgs
+            IOutputArgs outArgs = new CoreOutputArgs
             {
                 Success = true
             };

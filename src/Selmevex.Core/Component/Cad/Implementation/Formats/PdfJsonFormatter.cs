@@ -175,7 +175,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			var strB = "";
 			var frameArr = stack.ToArray();
 
-			foreach ( var frame in frameArr.Reverse() )
+			foreach ( var frame in Enumerable.Reverse( frameArr ) )
 			{
 				if ( frame.Type == GenericFormatter.FrameType.List )
 				{

@@ -1,0 +1,162 @@
+// Stand-in for ceTe DynamicPDF (third-party, not served by any registry): the form fields of a document
+// being built (ceTe.DynamicPDF.Forms) and the field border style (ceTe.DynamicPDF.PageElements.Forms),
+// declared from what the Selmevex callers use.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using ceTe.DynamicPDF.PageElements.Forms;
+
+namespace ceTe.DynamicPDF.Forms
+{
+	/// <summary>
+	/// The interactive form of a document.
+	/// </summary>
+	public class Form
+	{
+		internal Form()
+		{
+			Fields = new FormFieldList();
+		}
+
+		/// <summary>
+		/// Gets the fields of the form.
+		/// </summary>
+		public FormFieldList Fields { get; }
+	}
+
+	/// <summary>
+	/// The fields of a form, found by name.
+	/// </summary>
+	public class FormFieldList : IEnumerable<FormField>
+	{
+		private readonly List<FormField> fields = new List<FormField>();
+
+		internal FormFieldList()
+		{
+		}
+
+		/// <summary>
+		/// Gets the field with the given name, or null when there is none.
+		/// </summary>
+		public FormField this[string name] => fields.Find(field => string.Equals(field.Name, name, StringComparison.Ordinal));
+
+		/// <summary>
+		/// Returns an enumerator over the fields.
+		/// </summary>
+		public IEnumerator<FormField> GetEnumerator()
+		{
+			return fields.GetEnumerator();
+		}
+
+		IEnumerator IEnumerable.GetEnumerator()
+		{
+			return GetEnumerator();
+		}
+
+		internal void Add(FormField field)
+		{
+			fields.Add(field);
+		}
+	}
+
+	/// <summary>
+	/// A form field of a document being built: its value, appearance and what happens to it on output.
+	/// </summary>
+	public class FormField
+	{
+		internal FormField(string name)
+		{
+			Name = name;
+		}
+
+		/// <summary>
+		/// Gets or sets the name of the field.
+		/// </summary>
+		public string Name { get; set; }
+
+		/// <summary>
+		/// Gets or sets the value of the field.
+		/// </summary>
+		public string Value { get; set; }
+
+		/// <summary>
+		/// Gets or sets whether the field is kept, flattened or removed on output.
+		/// </summary>
+		public FormFieldOutput Output { get; set; }
+
+		/// <summary>
+		/// Gets the text colour of the field.
+		/// </summary>
+		public ceTe.DynamicPDF.Color TextColor { get; internal set; }
+
+		/// <summary>
+		/// Gets the background colour of the field, or null for none.
+		/// </summary>
+		public RgbColor BackgroundColor { get; internal set; }
+
+		/// <summary>
+		/// Gets the border colour of the field, or null for none.
+		/// </summary>
+		public ceTe.DynamicPDF.Color BorderColor { get; internal set; }
+
+		/// <summary>
+		/// Gets the border style of the field, or null for none.
+		/// </summary>
+		public BorderStyle BorderStyle { get; internal set; }
+
+		/// <summary>
+		/// Gets the font of the field.
+		/// </summary>
+		public Font Font { get; internal set; }
+
+		/// <summary>
+		/// Gets the font size of the field; 0 means automatic.
+		/// </summary>
+		public float FontSize { get; internal set; }
+	}
+
+	/// <summary>
+	/// What happens to a form field when the document is output.
+	/// </summary>
+	public enum FormFieldOutput
+	{
+		/// <summary>The field stays an interactive field.</summary>
+		Retain,
+		/// <summary>The field's value is drawn on the page and the field removed.</summary>
+		Flatten,
+		/// <summary>The field and its value are removed.</summary>
+		Remove
+	}
+}
+
+namespace ceTe.DynamicPDF.PageElements.Forms
+{
+	/// <summary>
+	/// The border style of a form field.
+	/// </summary>
+	public class BorderStyle
+	{
+		internal BorderStyle(BorderThickness thickness)
+		{
+			Thickness = thickness;
+		}
+
+		/// <summary>
+		/// Gets the thickness of the border.
+		/// </summary>
+		public BorderThickness Thickness { get; }
+	}
+
+	/// <summary>
+	/// Thickness of a form field border.
+	/// </summary>
+	public enum BorderThickness
+	{
+		/// <summary>A thin border.</summary>
+		Thin,
+		/// <summary>A medium border.</summary>
+		Medium,
+		/// <summary>A thick border.</summary>
+		Thick
+	}
+}
