@@ -91,7 +91,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         /// </summary>
         public IOutputArgs ReadDocument(string inFileName, ICadDocument cadDocument, int importActionId, ProgressTracker progressTracker)
         {
-            PreferenceOptionMapper.SetPreferencesFromOptions(namedOptions, ImportPreferences);
             return OnReadDocument(inFileName, cadDocument, importActionId, ImportPreferences, progressTracker);
         }
 

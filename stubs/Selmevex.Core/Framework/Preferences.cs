@@ -38,11 +38,6 @@ namespace Selmevex.Core.Framework.Preferences
     public interface ICoreApplicationSettings
     {
         /// <summary>
-        /// Gets or sets a setting by its property name.
-        /// </summary>
-        object this[string propertyName] { get; set; }
-
-        /// <summary>
         /// Lets a recipe visitor see and change the settings.
         /// </summary>
         void AcceptVisitor(ActionInfo owningActionInfo, FormatId formatId, IRecipeVisitor visitor);
