@@ -43,39 +43,21 @@ namespace Selmevex.Core.Framework.Utility
     }
 
     /// <summary>
-    /// Tracks the progress of a task made of items, each of which may have its own subtracker.
+    /// Tracks the progress of a task made of items, each of which may have its own subtracker;
+    /// the host shows it, this stand-in has nothing to show it on.
     /// </summary>
     public class ProgressTracker
     {
-        /// <summary>
-        /// Gets the number of items of the task.
-        /// </summary>
-        public int ItemCount { get; private set; }
-
-        /// <summary>
-        /// Gets the number of finished items.
-        /// </summary>
-        public int FinishedItemCount { get; private set; }
-
-        /// <summary>
-        /// Gets the last status text.
-        /// </summary>
-        public string Status { get; private set; }
-
         public void Init(int itemCount)
         {
-            ItemCount = itemCount;
-            FinishedItemCount = 0;
         }
 
         public void SetStatus(string status)
         {
-            Status = status;
         }
 
         public void FinishedItem()
         {
-            FinishedItemCount++;
         }
 
         public ProgressTracker CreateSubtracker()
