@@ -17,15 +17,23 @@ namespace Datalogics.PDFL
 		public Library(IEnumerable<string> fontDirectories)
 		{
 			FontDirectories = fontDirectories.ToList();
+			Current = this;
 		}
 
 		internal IReadOnlyList<string> FontDirectories { get; }
+
+		// The session that is alive, whose font directories documents use.
+		internal static Library Current { get; private set; }
 
 		/// <summary>
 		/// Ends the session.
 		/// </summary>
 		public void Dispose()
 		{
+			if (Current == this)
+			{
+				Current = null;
+			}
 		}
 	}
 }

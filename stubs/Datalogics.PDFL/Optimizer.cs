@@ -28,11 +28,12 @@ namespace Datalogics.PDFL
 		}
 
 		/// <summary>
-		/// Writes an optimized copy of the document to a file.
+		/// Writes an optimized copy of the document to a file: here the whole document written anew by PDFsharp,
+		/// which does not linearize.
 		/// </summary>
 		public void Optimize(Document document, string filePath)
 		{
-			throw new NotImplementedException("J8");
+			document.PdfDocument.Save(filePath);
 		}
 
 		/// <summary>

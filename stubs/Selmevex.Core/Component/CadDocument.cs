@@ -135,14 +135,22 @@ namespace Selmevex.Core.Framework.Documents
         public CadDocDocumentPage(ICadDocument cadDocument, int importActionId, int importIndex, int pageNumber, byte[] image,
             RotationAngleSetting pageRotation, bool isImageSizeConstrained)
         {
-            throw new NotImplementedException("J8");
+            Id = CadDocDocument.NewId();
+            this.pageNumber = pageNumber;
+            this.image = image;
         }
+
+        private readonly int pageNumber;
+        private readonly byte[] image;
 
         public int Id { get; }
         public IDynamicObjectType ObjectType { get; }
-        public bool IsAttributeDeleted(DynamicAttributeId attributeId) => throw new NotImplementedException("J8");
-        public object GetAttributeValue(DynamicAttributeId attributeId) => throw new NotImplementedException("J8");
-        public string GetAttributeValueAsText(DynamicAttributeId attributeId) => throw new NotImplementedException("J8");
+        public bool IsAttributeDeleted(DynamicAttributeId attributeId) => false;
+
+        public object GetAttributeValue(DynamicAttributeId attributeId) =>
+            attributeId == StandardAttributeIds.DocumentPageNumber ? pageNumber : attributeId == StandardAttributeIds.DocumentPageImage ? image : (object)null;
+
+        public string GetAttributeValueAsText(DynamicAttributeId attributeId) => Convert.ToString(GetAttributeValue(attributeId), System.Globalization.CultureInfo.InvariantCulture);
     }
 
     /// <summary>
@@ -153,8 +161,14 @@ namespace Selmevex.Core.Framework.Documents
         public CadDocDocument(ICadDocument cadDocument, int importActionId, int importIndex, List<ICadDocDocumentPage> pages,
             string name, string pathToPdfFile, int truePageCount)
         {
-            throw new NotImplementedException("J8");
+            Id = NewId();
+            Pages = pages;
+            Name = name;
+            PathToPdfFile = pathToPdfFile;
+            TruePageCount = truePageCount;
         }
+
+        private static int lastId;
 
         public int Id { get; }
         public string Name { get; }
@@ -162,8 +176,16 @@ namespace Selmevex.Core.Framework.Documents
         public string PathToPdfFile { get; }
         public IEnumerable<ICadDocDocumentPage> Pages { get; }
         public IDynamicObjectType ObjectType { get; }
-        public bool IsAttributeDeleted(DynamicAttributeId attributeId) => throw new NotImplementedException("J8");
-        public object GetAttributeValue(DynamicAttributeId attributeId) => throw new NotImplementedException("J8");
-        public string GetAttributeValueAsText(DynamicAttributeId attributeId) => throw new NotImplementedException("J8");
+        public bool IsAttributeDeleted(DynamicAttributeId attributeId) => false;
+
+        public object GetAttributeValue(DynamicAttributeId attributeId) =>
+            attributeId == StandardAttributeIds.DocumentName ? Name : attributeId == StandardAttributeIds.DocumentPageCount ? (object)TruePageCount : null;
+
+        public string GetAttributeValueAsText(DynamicAttributeId attributeId) => Convert.ToString(GetAttributeValue(attributeId), System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>
+        /// Gives the next id of an imported document or page.
+        /// </summary>
+        internal static int NewId() => System.Threading.Interlocked.Increment(ref lastId);
     }
 }

@@ -162,9 +162,23 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public static class CoreFileUtility
     {
+        /// <summary>
+        /// Deletes a temporary file, trying again a few times while it is still in use.
+        /// </summary>
         public static void DeleteTemporaryFileWithRetry(string path)
         {
-            throw new NotImplementedException("J8");
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    File.Delete(path);
+                    return;
+                }
+                catch (IOException) when (attempt < 5)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
         }
 
         public static string SanitizeName(string name)
@@ -188,9 +202,16 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public static class ImageHelpers
     {
+        /// <summary>
+        /// Gets an image encoded in the given format.
+        /// </summary>
         public static byte[] GetBytes(Image image, ImageFormat format)
         {
-            throw new NotImplementedException("J8");
+            using (var stream = new MemoryStream())
+            {
+                image.Save(stream, format);
+                return stream.ToArray();
+            }
         }
 
         public static string BitmapToBase64(Image image, ImageFormat format)
@@ -200,44 +221,57 @@ namespace Selmevex.Core.Framework.Utility
     }
 
     /// <summary>
-    /// Several file names passed as one string.
+    /// Several file names passed as one string: the names joined by '|', which Windows file names cannot hold.
     /// </summary>
     public static class MultiFilenameHelpers
     {
+        private const char Separator = '|';
+
         public static bool IsMultiFileEncodedString(string text)
         {
-            throw new NotImplementedException("J8");
+            return text.IndexOf(Separator) >= 0;
         }
 
         public static List<string> DecodeMultipleFilenames(string text)
         {
-            throw new NotImplementedException("J8");
+            return text.Split(new[] { Separator }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
     }
 
     /// <summary>
-    /// Where the third-party libraries and their fonts are installed.
+    /// Where the third-party libraries and their fonts are installed: on this machine the PDF library lies
+    /// beside the application, its fonts are the system's and its CMaps poppler's (Debian's poppler-data), or the
+    /// font folder when poppler-data is not installed.
     /// </summary>
     public class DynamicThirdPartyPathUpdater
     {
+        private string fontPath;
+        private string fontCMapPath;
+        private string sdkPath;
+
+        /// <summary>
+        /// Finds the current install folders.
+        /// </summary>
         public void Update()
         {
-            throw new NotImplementedException("J8");
+            fontPath = "/usr/share/fonts";
+            fontCMapPath = Directory.Exists("/usr/share/poppler/cMap") ? "/usr/share/poppler/cMap" : fontPath;
+            sdkPath = AppDomain.CurrentDomain.BaseDirectory;
         }
 
         public string GetCompletePdfLibraryFontPath()
         {
-            throw new NotImplementedException("J8");
+            return fontPath;
         }
 
         public string GetCompletePdfLibraryFontCMapPath()
         {
-            throw new NotImplementedException("J8");
+            return fontCMapPath;
         }
 
         public string GetCompletePdfLibrarySdkPath()
         {
-            throw new NotImplementedException("J8");
+            return sdkPath;
         }
     }
 
