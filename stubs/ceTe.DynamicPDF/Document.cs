@@ -3,6 +3,7 @@
 // what the Selmevex callers use.
 using System.Collections.Generic;
 using ceTe.DynamicPDF.PageElements;
+using PdfSharp.Drawing;
 
 namespace ceTe.DynamicPDF
 {
@@ -86,6 +87,13 @@ namespace ceTe.DynamicPDF
 	public abstract class PageElement
 	{
 		internal PageElement()
+		{
+		}
+
+		/// <summary>
+		/// Draws the element on a page; coordinates are points from the top-left corner of the page.
+		/// </summary>
+		internal virtual void Draw(XGraphics graphics, Page page)
 		{
 		}
 	}

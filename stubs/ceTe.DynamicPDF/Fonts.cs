@@ -1,7 +1,12 @@
 // Stand-in for ceTe DynamicPDF (third-party, not served by any registry): the font classes of the
-// ceTe.DynamicPDF namespace (Font and the twelve standard PDF fonts the Selmevex callers name).
+// ceTe.DynamicPDF namespace (Font and the twelve standard PDF fonts the Selmevex callers name). Every font
+// draws through PDFsharp with the DejaVu font resolver.
 using System;
+using System.IO;
+using System.Linq;
+using ceTe.DynamicPDF.Replacement;
 using ceTe.DynamicPDF.Text;
+using PdfSharp.Drawing;
 
 namespace ceTe.DynamicPDF
 {
@@ -10,6 +15,8 @@ namespace ceTe.DynamicPDF
 	/// </summary>
 	public abstract class Font
 	{
+		private const string SystemFontDirectory = "/usr/share/fonts";
+
 		private static readonly Font helvetica = new Helvetica(SingleByteEncoder.WinAnsi);
 
 		internal Font(string name, Encoder encoder)
@@ -38,7 +45,70 @@ namespace ceTe.DynamicPDF
 		/// </summary>
 		public static Font LoadSystemFont(string name)
 		{
-			throw new NotImplementedException("J2");
+			var key = name.Replace(" ", "");
+			var installed = Directory.Exists(SystemFontDirectory) && Directory.EnumerateFiles(SystemFontDirectory, "*", SearchOption.AllDirectories)
+				.Any(file => (file.EndsWith(".ttf", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".otf", StringComparison.OrdinalIgnoreCase)) &&
+					string.Equals(Path.GetFileNameWithoutExtension(file).Replace(" ", ""), key, StringComparison.OrdinalIgnoreCase));
+
+			if (!installed)
+			{
+				throw new ArgumentException("The font '" + name + "' is not installed.", nameof(name));
+			}
+
+			return new SystemFont(name);
+		}
+
+		/// <summary>
+		/// Gets the standard font that a PDF font name (such as a /BaseFont) names.
+		/// </summary>
+		internal static Font FromName(string name)
+		{
+			var bold = name.IndexOf("Bold", StringComparison.OrdinalIgnoreCase) >= 0;
+			var italic = name.IndexOf("Italic", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("Oblique", StringComparison.OrdinalIgnoreCase) >= 0;
+
+			if (name.StartsWith("Cour", StringComparison.OrdinalIgnoreCase))
+			{
+				return bold ? (italic ? new CourierBoldOblique(null) : new CourierBold(null)) : italic ? new CourierOblique(null) : new Courier(null);
+			}
+
+			if (name.StartsWith("Ti", StringComparison.OrdinalIgnoreCase))
+			{
+				return bold ? (italic ? new TimesBoldItalic(null) : new TimesBold(null)) : italic ? new TimesItalic(null) : new TimesRoman(null);
+			}
+
+			return bold ? (italic ? new HelveticaBoldOblique(null) : new HelveticaBold(null)) : italic ? new HelveticaOblique(null) : new Helvetica(null);
+		}
+
+		/// <summary>
+		/// Gets the PDFsharp font of this font at a size in points; bold and italic follow the font's name.
+		/// </summary>
+		internal XFont ToXFont(float size)
+		{
+			DejaVuFontResolver.EnsureInstalled();
+			var style = XFontStyleEx.Regular;
+
+			if (Name.IndexOf("Bold", StringComparison.OrdinalIgnoreCase) >= 0)
+			{
+				style |= XFontStyleEx.Bold;
+			}
+
+			if (Name.IndexOf("Italic", StringComparison.OrdinalIgnoreCase) >= 0 || Name.IndexOf("Oblique", StringComparison.OrdinalIgnoreCase) >= 0)
+			{
+				style |= XFontStyleEx.Italic;
+			}
+
+			return new XFont(Name.Split('-')[0], size, style);
+		}
+	}
+
+	/// <summary>
+	/// A font installed on the system, loaded by <see cref="Font.LoadSystemFont"/>.
+	/// </summary>
+	internal sealed class SystemFont : Font
+	{
+		internal SystemFont(string name)
+			: base(name, SingleByteEncoder.WinAnsi)
+		{
 		}
 	}
 

@@ -4,7 +4,11 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using ceTe.DynamicPDF.Merger.Forms;
 using ceTe.DynamicPDF.PageElements.Forms;
+using PdfSharp.Pdf;
 
 namespace ceTe.DynamicPDF.Forms
 {
@@ -70,6 +74,56 @@ namespace ceTe.DynamicPDF.Forms
 		}
 
 		/// <summary>
+		/// Creates the field of a document being built from a field of an existing PDF document: its value, and its
+		/// font, size and text colour from its default appearance (fonts named in the form's resources).
+		/// </summary>
+		internal FormField(PdfFormField field, PdfDictionary fonts)
+			: this(field.FullName)
+		{
+			Value = OriginalValue = field.Value;
+			var operands = new List<double>();
+			string fontName = null;
+
+			foreach (var token in (field.Appearance ?? "").Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				if (double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out var number))
+				{
+					operands.Add(number);
+					continue;
+				}
+
+				switch (token)
+				{
+					case "Tf":
+						FontSize = operands.Count > 0 ? (float)operands[operands.Count - 1] : 0;
+						var baseFont = fontName == null ? null : fonts?.Elements.GetDictionary(fontName)?.Elements.GetName("/BaseFont");
+						Font = fontName == null ? null : Font.FromName((baseFont ?? fontName).Substring(1));
+						break;
+					case "g":
+					case "rg":
+					case "k":
+						TextColor = RgbColor.FromComponents(operands);
+						break;
+					default:
+						fontName = token.StartsWith("/", StringComparison.Ordinal) ? token : fontName;
+						break;
+				}
+
+				operands.Clear();
+			}
+
+			var characteristics = field.Widget.Elements.GetDictionary("/MK");
+			BackgroundColor = GetColor(characteristics?.Elements.GetArray("/BG"));
+			BorderColor = GetColor(characteristics?.Elements.GetArray("/BC"));
+
+			if (BorderColor != null)
+			{
+				var width = field.Widget.Elements.GetDictionary("/BS")?.Elements.GetReal("/W") ?? 1;
+				BorderStyle = new BorderStyle(width < 1.5 ? BorderThickness.Thin : width < 2.5 ? BorderThickness.Medium : BorderThickness.Thick);
+			}
+		}
+
+		/// <summary>
 		/// Gets or sets the name of the field.
 		/// </summary>
 		public string Name { get; set; }
@@ -113,6 +167,13 @@ namespace ceTe.DynamicPDF.Forms
 		/// Gets the font size of the field; 0 means automatic.
 		/// </summary>
 		public float FontSize { get; internal set; }
+
+		internal string OriginalValue { get; }
+
+		private static RgbColor GetColor(PdfArray components)
+		{
+			return components == null ? null : RgbColor.FromComponents(Enumerable.Range(0, components.Elements.Count).Select(components.Elements.GetReal).ToList());
+		}
 	}
 
 	/// <summary>

@@ -1,10 +1,15 @@
 // Stand-in for ceTe DynamicPDF (third-party, not served by any registry): the ceTe.DynamicPDF.Merger
 // namespace (reading an existing PDF and building a new one from its pages and fields), declared from
-// what the Selmevex callers use.
-using System;
+// what the Selmevex callers use. PDFsharp reads and writes the documents, PdfPig extracts their text.
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using ceTe.DynamicPDF.Forms;
 using ceTe.DynamicPDF.Merger.Forms;
+using ceTe.DynamicPDF.Replacement;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf.IO;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 
 namespace ceTe.DynamicPDF.Merger
 {
@@ -18,15 +23,26 @@ namespace ceTe.DynamicPDF.Merger
 		/// </summary>
 		public PdfDocument(byte[] data)
 		{
-			throw new NotImplementedException("J2, J12");
+			Data = data;
+
+			using (var document = PdfReader.Open(new MemoryStream(data), PdfDocumentOpenMode.Import))
+			{
+				for (var i = 0; i < document.PageCount; i++)
+				{
+					var page = document.Pages[i];
+					Pages.Add(new PdfPage(this, i + 1, (float)page.MediaBox.Width, (float)page.MediaBox.Height, page.Rotate));
+				}
+
+				Form = PdfForm.Read(document);
+			}
 		}
 
 		/// <summary>
 		/// Reads a PDF document from a file.
 		/// </summary>
 		public PdfDocument(string filePath)
+			: this(File.ReadAllBytes(filePath))
 		{
-			throw new NotImplementedException("J11");
 		}
 
 		/// <summary>
@@ -52,8 +68,13 @@ namespace ceTe.DynamicPDF.Merger
 		/// </summary>
 		public string GetText()
 		{
-			throw new NotImplementedException("J12");
+			using (var document = UglyToad.PdfPig.PdfDocument.Open(Data))
+			{
+				return string.Join("\n", document.GetPages().Select(page => ContentOrderTextExtractor.GetText(page)));
+			}
 		}
+
+		internal byte[] Data { get; }
 	}
 
 	/// <summary>
@@ -118,12 +139,14 @@ namespace ceTe.DynamicPDF.Merger
 	/// </summary>
 	public class MergeDocument
 	{
+		private readonly PdfDocument document;
+
 		/// <summary>
 		/// Creates a document holding all pages and fields of an existing PDF document.
 		/// </summary>
 		public MergeDocument(PdfDocument document)
+			: this(document, new MergeOptions(true))
 		{
-			throw new NotImplementedException("J11");
 		}
 
 		/// <summary>
@@ -131,7 +154,17 @@ namespace ceTe.DynamicPDF.Merger
 		/// </summary>
 		public MergeDocument(PdfDocument document, MergeOptions options)
 		{
-			throw new NotImplementedException("J2");
+			this.document = document;
+
+			for (var i = 0; i < document.Pages.Count; i++)
+			{
+				Pages.Add(new Page { Rotate = document.Pages[i].Rotate, Dimensions = document.Pages[i].GetDimensions() });
+			}
+
+			if (document.Form != null)
+			{
+				AddFields(document.Form.Fields, document.Form.Fonts);
+			}
 		}
 
 		/// <summary>
@@ -154,7 +187,67 @@ namespace ceTe.DynamicPDF.Merger
 		/// </summary>
 		public void Draw(string filePath)
 		{
-			throw new NotImplementedException("J2");
+			DejaVuFontResolver.EnsureInstalled();
+			var fields = new Dictionary<string, FormField>();
+			var sources = new Dictionary<PdfDocument, PdfSharp.Pdf.PdfDocument>();
+
+			foreach (var field in Form.Fields.Reverse())
+			{
+				fields[field.Name] = field;
+			}
+
+			using (var output = PdfReader.Open(new MemoryStream(document.Data), PdfDocumentOpenMode.Modify))
+			{
+				for (var i = 0; i < Pages.Count; i++)
+				{
+					if (Pages[i] is ImportedPage imported)
+					{
+						var source = imported.PdfPage.Document;
+
+						if (!sources.TryGetValue(source, out var opened))
+						{
+							opened = PdfReader.Open(new MemoryStream(source.Data), PdfDocumentOpenMode.Import);
+							sources[source] = opened;
+						}
+
+						output.Pages.Insert(i, opened.Pages[imported.PdfPage.PageNumber - 1]);
+					}
+
+					using (var graphics = XGraphics.FromPdfPage(output.Pages[i], XGraphicsPdfPageOptions.Append))
+					{
+						FieldOutput.FlattenOrRemove(output.Pages[i], graphics, fields);
+
+						foreach (var element in Pages[i].Elements.Elements)
+						{
+							element.Draw(graphics, Pages[i]);
+						}
+					}
+				}
+
+				var acroForm = output.Internals.Catalog.Elements.GetDictionary("/AcroForm");
+
+				if (acroForm != null)
+				{
+					FieldOutput.Update(acroForm, acroForm.Elements.GetArray("/Fields"), fields);
+				}
+
+				output.Save(filePath);
+			}
+		}
+
+		private void AddFields(PdfFormFieldList list, PdfSharp.Pdf.PdfDictionary fonts)
+		{
+			for (var i = 0; i < list.Count; i++)
+			{
+				if (list[i].HasChildFields)
+				{
+					AddFields(list[i].ChildFields, fonts);
+				}
+				else
+				{
+					Form.Fields.Add(new FormField(list[i], fonts));
+				}
+			}
 		}
 	}
 
@@ -186,6 +279,8 @@ namespace ceTe.DynamicPDF.Merger
 		{
 			PdfPage = page;
 			PageNumber = pageNumber;
+			Rotate = page.Rotate;
+			Dimensions = page.GetDimensions();
 		}
 
 		/// <summary>

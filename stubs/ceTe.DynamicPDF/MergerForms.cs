@@ -1,7 +1,8 @@
 // Stand-in for ceTe DynamicPDF (third-party, not served by any registry): the form fields of an existing
-// PDF document (ceTe.DynamicPDF.Merger.Forms), declared from what the Selmevex callers use.
-using System;
+// PDF document (ceTe.DynamicPDF.Merger.Forms), declared from what the Selmevex callers use; read with PDFsharp.
 using System.Collections.Generic;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
 
 namespace ceTe.DynamicPDF.Merger.Forms
 {
@@ -18,6 +19,139 @@ namespace ceTe.DynamicPDF.Merger.Forms
 		/// Gets the top-level fields of the form.
 		/// </summary>
 		public PdfFormFieldList Fields { get; } = new PdfFormFieldList();
+
+		internal PdfDictionary Fonts { get; private set; }
+
+		/// <summary>
+		/// Reads the AcroForm of a document opened with PDFsharp; null when it has none.
+		/// </summary>
+		internal static PdfForm Read(PdfSharp.Pdf.PdfDocument document)
+		{
+			var acroForm = document.Internals.Catalog.Elements.GetDictionary("/AcroForm");
+
+			if (acroForm == null)
+			{
+				return null;
+			}
+
+			var widgetPages = new Dictionary<PdfDictionary, int>();
+
+			for (var p = 0; p < document.PageCount; p++)
+			{
+				var annotations = document.Pages[p].Elements.GetArray("/Annots");
+
+				for (var i = 0; i < (annotations?.Elements.Count ?? 0); i++)
+				{
+					widgetPages[annotations.Elements.GetDictionary(i)] = p + 1;
+				}
+			}
+
+			var form = new PdfForm { Fonts = acroForm.Elements.GetDictionary("/DR")?.Elements.GetDictionary("/Font") };
+			Read(acroForm.Elements.GetArray("/Fields"), form.Fields, widgetPages, FieldTree.Text(acroForm.Elements["/DA"]), acroForm.Elements.GetInteger("/Q"));
+			return form;
+		}
+
+		private static void Read(PdfArray kids, PdfFormFieldList list, Dictionary<PdfDictionary, int> widgetPages, string appearance, int quadding)
+		{
+			for (var i = 0; i < (kids?.Elements.Count ?? 0); i++)
+			{
+				var dictionary = kids.Elements.GetDictionary(i);
+
+				if (dictionary == null || !dictionary.Elements.ContainsKey("/T"))
+				{
+					continue;
+				}
+
+				var name = FieldTree.FullName(dictionary);
+				var children = dictionary.Elements.GetArray("/Kids");
+
+				if (FieldTree.IsParent(children))
+				{
+					var parent = new PdfFormField(name);
+					Read(children, parent.ChildFields, widgetPages, appearance, quadding);
+					list.Add(parent);
+					continue;
+				}
+
+				var type = FieldTree.Inherited(dictionary, "/FT")?.ToString();
+				var field = type == "/Tx" ? new PdfTextField(name) : type == "/Btn" ? new PdfButtonField(name) : new PdfFormField(name);
+				var widget = children?.Elements.GetDictionary(0) ?? dictionary;
+				var rect = widget.Elements.GetRectangle("/Rect");
+
+				field.Width = (float)rect.Width;
+				field.Height = (float)rect.Height;
+				field.Left = (float)rect.X1;
+				field.Top = (float)rect.Y2;
+				field.DefaultValue = FieldTree.Text(FieldTree.Inherited(dictionary, "/DV")) ?? "";
+				field.Value = FieldTree.Text(FieldTree.Inherited(dictionary, "/V"));
+				field.Appearance = FieldTree.Text(FieldTree.Inherited(dictionary, "/DA")) ?? appearance;
+				field.Align = (Align)((FieldTree.Inherited(dictionary, "/Q") as PdfInteger)?.Value ?? quadding);
+				field.Widget = widget;
+
+				if (widgetPages.TryGetValue(widget, out var pageNumber))
+				{
+					field.OriginalPageNumber = pageNumber;
+				}
+
+				list.Add(field);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Helpers for the AcroForm field tree of a PDF read with PDFsharp.
+	/// </summary>
+	internal static class FieldTree
+	{
+		/// <summary>
+		/// Gets a field's value for a key, looked up through its parents for inheritable keys.
+		/// </summary>
+		internal static PdfItem Inherited(PdfDictionary field, string key)
+		{
+			for (; field != null; field = field.Elements.GetDictionary("/Parent"))
+			{
+				var item = field.Elements[key];
+
+				if (item != null)
+				{
+					return item is PdfReference reference ? reference.Value : item;
+				}
+			}
+
+			return null;
+		}
+
+		/// <summary>
+		/// Gets the text of a string or name, or null.
+		/// </summary>
+		internal static string Text(PdfItem item)
+		{
+			return item is PdfString text ? text.Value : item is PdfName name ? name.Value.Substring(1) : null;
+		}
+
+		/// <summary>
+		/// Gets whether field kids are fields (rather than widgets of one field).
+		/// </summary>
+		internal static bool IsParent(PdfArray kids)
+		{
+			return kids != null && kids.Elements.Count > 0 && kids.Elements.GetDictionary(0).Elements.ContainsKey("/T");
+		}
+
+		/// <summary>
+		/// Gets the dotted full name of a field, or of the field that a widget annotation belongs to.
+		/// </summary>
+		internal static string FullName(PdfDictionary fieldOrWidget)
+		{
+			string name = null;
+			var start = fieldOrWidget.Elements.ContainsKey("/T") ? fieldOrWidget : fieldOrWidget.Elements.GetDictionary("/Parent");
+
+			for (var field = start; field != null && field.Elements.ContainsKey("/T"); field = field.Elements.GetDictionary("/Parent"))
+			{
+				name = name == null ? field.Elements.GetString("/T") : field.Elements.GetString("/T") + "." + name;
+			}
+
+			return name;
+		}
 	}
 
 	/// <summary>
@@ -91,6 +225,16 @@ namespace ceTe.DynamicPDF.Merger.Forms
 
 		internal int OriginalPageNumber { get; set; } = -1;
 
+		internal float Left { get; set; }
+
+		internal float Top { get; set; }
+
+		internal string Value { get; set; }
+
+		internal string Appearance { get; set; }
+
+		internal PdfDictionary Widget { get; set; }
+
 		/// <summary>
 		/// Gets the default value of the field.
 		/// </summary>
@@ -112,7 +256,7 @@ namespace ceTe.DynamicPDF.Merger.Forms
 		/// </summary>
 		public float GetX(Page page)
 		{
-			throw new NotImplementedException("J2");
+			return Left;
 		}
 
 		/// <summary>
@@ -120,7 +264,7 @@ namespace ceTe.DynamicPDF.Merger.Forms
 		/// </summary>
 		public float GetY(Page page)
 		{
-			throw new NotImplementedException("J2");
+			return page.Dimensions.Height - Top;
 		}
 	}
 

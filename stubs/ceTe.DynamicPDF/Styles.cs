@@ -1,5 +1,8 @@
 // Stand-in for ceTe DynamicPDF (third-party, not served by any registry): colours and alignment/line
 // style enumerations of the ceTe.DynamicPDF namespace, declared from what the Selmevex callers use.
+using System.Collections.Generic;
+using PdfSharp.Drawing;
+
 namespace ceTe.DynamicPDF
 {
 	/// <summary>
@@ -10,6 +13,11 @@ namespace ceTe.DynamicPDF
 		internal Color()
 		{
 		}
+
+		/// <summary>
+		/// Gets the PDFsharp colour of this colour.
+		/// </summary>
+		internal abstract XColor ToXColor();
 	}
 
 	/// <summary>
@@ -46,6 +54,29 @@ namespace ceTe.DynamicPDF
 		/// Gets pure blue.
 		/// </summary>
 		public static RgbColor Blue => new RgbColor(0, 0, 1);
+
+		internal override XColor ToXColor()
+		{
+			return XColor.FromArgb((int)(R * 255 + 0.5f), (int)(G * 255 + 0.5f), (int)(B * 255 + 0.5f));
+		}
+
+		/// <summary>
+		/// Gets the colour of PDF colour components: one gray, three RGB or four CMYK values; null for none.
+		/// </summary>
+		internal static RgbColor FromComponents(IList<double> c)
+		{
+			switch (c.Count)
+			{
+				case 1:
+					return new RgbColor((float)c[0], (float)c[0], (float)c[0]);
+				case 3:
+					return new RgbColor((float)c[0], (float)c[1], (float)c[2]);
+				case 4:
+					return new RgbColor((float)((1 - c[0]) * (1 - c[3])), (float)((1 - c[1]) * (1 - c[3])), (float)((1 - c[2]) * (1 - c[3])));
+				default:
+					return null;
+			}
+		}
 	}
 
 	/// <summary>

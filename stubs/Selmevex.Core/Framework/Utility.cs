@@ -277,9 +277,17 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public static class CsvLite
     {
+        /// <summary>
+        /// Gives a value as a CSV cell: quoted, with doubled quotes, when it holds a comma, a quote or a line break.
+        /// </summary>
         public static string Escape(string value)
         {
-            throw new NotImplementedException("J11");
+            if (value == null || value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+            {
+                return value ?? "";
+            }
+
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
     }
 
