@@ -45,10 +45,11 @@ namespace ceTe.DynamicPDF
 		/// </summary>
 		public static Font LoadSystemFont(string name)
 		{
-			var key = name.Replace(" ", "");
+			// Font files are named like "DejaVuSans-Bold.ttf": compare without spaces and hyphens.
+			string Key(string text) => text.Replace(" ", "").Replace("-", "");
 			var installed = Directory.Exists(SystemFontDirectory) && Directory.EnumerateFiles(SystemFontDirectory, "*", SearchOption.AllDirectories)
 				.Any(file => (file.EndsWith(".ttf", StringComparison.OrdinalIgnoreCase) || file.EndsWith(".otf", StringComparison.OrdinalIgnoreCase)) &&
-					string.Equals(Path.GetFileNameWithoutExtension(file).Replace(" ", ""), key, StringComparison.OrdinalIgnoreCase));
+					string.Equals(Key(Path.GetFileNameWithoutExtension(file)), Key(name), StringComparison.OrdinalIgnoreCase));
 
 			if (!installed)
 			{
