@@ -1,9 +1,13 @@
 // Stand-in for ceTe DynamicPDF (third-party, not served by any registry): the simple page elements of
 // the ceTe.DynamicPDF.PageElements namespace (Group, AreaGroup, Label, Link, Image), declared from what
-// the Selmevex callers use.
+// the Selmevex callers use and drawn with PDFsharp.
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using ceTe.DynamicPDF.Imaging;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
 
 namespace ceTe.DynamicPDF.PageElements
 {
@@ -46,6 +50,14 @@ namespace ceTe.DynamicPDF.PageElements
 		internal float Width { get; }
 
 		internal float Height { get; }
+
+		internal override void Draw(XGraphics graphics, Page page)
+		{
+			foreach (var element in Elements)
+			{
+				element.Draw(graphics, page);
+			}
+		}
 	}
 
 	/// <summary>
@@ -88,6 +100,21 @@ namespace ceTe.DynamicPDF.PageElements
 		internal float FontSize { get; }
 
 		internal ceTe.DynamicPDF.Color TextColor { get; }
+
+		internal override void Draw(XGraphics graphics, Page page)
+		{
+			var font = Font.ToXFont(FontSize);
+			var color = TextColor.ToXColor();
+
+			graphics.DrawString(Text, font, new XSolidBrush(color), X, Y, XStringFormats.TopLeft);
+
+			if (Underline)
+			{
+				var textWidth = graphics.MeasureString(Text, font).Width;
+
+				graphics.DrawLine(new XPen(color, FontSize / 15), X, Y + FontSize, X + textWidth, Y + FontSize);
+			}
+		}
 	}
 
 	/// <summary>
@@ -116,6 +143,17 @@ namespace ceTe.DynamicPDF.PageElements
 		internal float Height { get; }
 
 		internal UrlAction Action { get; }
+
+		/// <summary>
+		/// Adds a web link annotation over the area, as the current transformation places it on the page.
+		/// </summary>
+		internal override void Draw(XGraphics graphics, Page page)
+		{
+			var area = new XRect(graphics.Transform.Transform(new XPoint(X, Y)), graphics.Transform.Transform(new XPoint(X + Width, Y + Height)));
+			var pageHeight = graphics.PdfPage.Height.Point;
+
+			graphics.PdfPage.AddWebLink(new PdfRectangle(new XPoint(area.Left, pageHeight - area.Bottom), new XPoint(area.Right, pageHeight - area.Top)), Action.Url);
+		}
 	}
 
 	/// <summary>
@@ -154,5 +192,38 @@ namespace ceTe.DynamicPDF.PageElements
 		internal float Y { get; }
 
 		internal float Scale { get; }
+
+		internal float DisplayHeight => GetXImage().PixelHeight * Scale;
+
+		internal override void Draw(XGraphics graphics, Page page)
+		{
+			var image = GetXImage();
+
+			graphics.DrawImage(image, X, Y, image.PixelWidth * Scale, image.PixelHeight * Scale);
+		}
+
+		private XImage GetXImage()
+		{
+			if (xImage == null)
+			{
+				var stream = new MemoryStream();
+
+				if (ImageData != null)
+				{
+					stream.Write(ImageData.Data, 0, ImageData.Data.Length);
+				}
+				else
+				{
+					Bitmap.Save(stream, ImageFormat.Png);
+				}
+
+				stream.Position = 0;
+				xImage = XImage.FromStream(stream);
+			}
+
+			return xImage;
+		}
+
+		private XImage xImage;
 	}
 }

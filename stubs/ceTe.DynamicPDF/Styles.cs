@@ -36,6 +36,14 @@ namespace ceTe.DynamicPDF
 		}
 
 		/// <summary>
+		/// Creates a colour from its red, green and blue components from 0 to 255.
+		/// </summary>
+		public RgbColor(byte r, byte g, byte b)
+			: this(r / 255f, g / 255f, b / 255f)
+		{
+		}
+
+		/// <summary>
 		/// Gets the red component.
 		/// </summary>
 		public float R { get; }
@@ -53,7 +61,7 @@ namespace ceTe.DynamicPDF
 		/// <summary>
 		/// Gets pure blue.
 		/// </summary>
-		public static RgbColor Blue => new RgbColor(0, 0, 1);
+		public static RgbColor Blue => new RgbColor(0f, 0f, 1f);
 
 		internal override XColor ToXColor()
 		{

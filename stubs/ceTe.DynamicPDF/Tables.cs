@@ -1,8 +1,10 @@
 // Stand-in for ceTe DynamicPDF (third-party, not served by any registry): the table page element of
 // the ceTe.DynamicPDF.PageElements namespace (Table2 with its rows, columns, cells, borders and
-// padding), declared from what the Selmevex callers use.
+// padding), declared from what the Selmevex callers use and drawn with PDFsharp.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using PdfSharp.Drawing;
 
 namespace ceTe.DynamicPDF.PageElements
 {
@@ -82,10 +84,41 @@ namespace ceTe.DynamicPDF.PageElements
 
 		/// <summary>
 		/// Gets a table holding the rows that do not fit in this table's area, or null when all fit.
+		/// The overflow table repeats the header rows.
 		/// </summary>
 		public Table2 GetOverflowRows()
 		{
-			throw new NotImplementedException("J2");
+			var fittingRowCount = GetFittingRowCount();
+
+			if (fittingRowCount == Rows.Count)
+			{
+				return null;
+			}
+
+			var overflow = new Table2(X, Y, Width, Height)
+			{
+				Angle = Angle,
+				RepeatColumnHeaderCount = RepeatColumnHeaderCount,
+				RepeatRowHeaderCount = RepeatRowHeaderCount,
+				CellSpacing = CellSpacing
+			};
+
+			overflow.CellDefault.Font = CellDefault.Font;
+			overflow.Border.Width = Border.Width;
+			overflow.Border.LineStyle = Border.LineStyle;
+			overflow.Border.Color = Border.Color;
+
+			for (var c = 0; c < Columns.Count; c++)
+			{
+				overflow.Columns.Add(Columns[c].Width);
+			}
+
+			foreach (var row in Rows.Items.Take(HeaderRowCount).Concat(Rows.Items.Skip(fittingRowCount)))
+			{
+				overflow.Rows.Add(row);
+			}
+
+			return overflow;
 		}
 
 		/// <summary>
@@ -93,7 +126,207 @@ namespace ceTe.DynamicPDF.PageElements
 		/// </summary>
 		public float GetVisibleHeight()
 		{
-			throw new NotImplementedException("J2");
+			return CellSpacing + Rows.Items.Take(GetFittingRowCount()).Sum(row => GetRowHeight(row) + CellSpacing);
+		}
+
+		internal override void Draw(XGraphics graphics, Page page)
+		{
+			var state = graphics.Save();
+			var y = CellSpacing;
+
+			graphics.TranslateTransform(X, Y);
+			graphics.RotateTransform(Angle);
+
+			foreach (var row in Rows.Items.Take(GetFittingRowCount()))
+			{
+				var height = GetRowHeight(row);
+
+				foreach (var (cell, x, width) in LayOutCells(row))
+				{
+					DrawCell(graphics, page, cell, x, y, width, height);
+				}
+
+				y += height + CellSpacing;
+			}
+
+			if (Border.LineStyle != LineStyle.None && Border.Width > 0)
+			{
+				var tableWidth = CellSpacing + Enumerable.Range(0, Columns.Count).Sum(c => Columns[c].Width + CellSpacing);
+
+				graphics.DrawRectangle(CreatePen(Border.Color, Border.Width, Border.LineStyle), 0, 0, tableWidth, y);
+			}
+
+			graphics.Restore(state);
+		}
+
+		private int HeaderRowCount => Math.Min(RepeatColumnHeaderCount, Rows.Count);
+
+		// The rows that fit in the area, but at least one row after the header rows so that overflow goes on.
+		private int GetFittingRowCount()
+		{
+			var height = CellSpacing;
+			var count = 0;
+
+			foreach (var row in Rows.Items)
+			{
+				height += GetRowHeight(row) + CellSpacing;
+
+				if (height > Height + 0.01f && count > HeaderRowCount)
+				{
+					break;
+				}
+
+				count++;
+			}
+
+			return count;
+		}
+
+		private IEnumerable<(Cell2 Cell, float X, float Width)> LayOutCells(Row2 row)
+		{
+			var x = CellSpacing;
+			var column = 0;
+
+			foreach (var cell in row.Cells.Items)
+			{
+				if (column >= Columns.Count)
+				{
+					yield break;
+				}
+
+				var span = Math.Max(1, Math.Min(cell.ColumnSpan, Columns.Count - column));
+				var width = Enumerable.Range(column, span).Sum(c => Columns[c].Width) + CellSpacing * (span - 1);
+
+				yield return (cell, x, width);
+				x += width + CellSpacing;
+				column += span;
+			}
+		}
+
+		private float GetRowHeight(Row2 row)
+		{
+			return LayOutCells(row).Select(c => GetPadding(c.Cell).Top + GetPadding(c.Cell).Bottom + GetContentHeight(c.Cell, c.Width)).DefaultIfEmpty(0).Max(h => Math.Max(h, row.Height));
+		}
+
+		private float GetContentHeight(Cell2 cell, float width)
+		{
+			if (cell.Element is Image image)
+			{
+				return image.DisplayHeight;
+			}
+
+			if (cell.Element is AreaGroup group)
+			{
+				return group.Height;
+			}
+
+			var font = GetFont(cell);
+
+			return cell.Element != null ? 0 : WrapText(cell.Text, font, width - GetPadding(cell).Left - GetPadding(cell).Right).Count * (float)font.GetHeight();
+		}
+
+		private static CellPadding GetPadding(Cell2 cell)
+		{
+			return cell.Padding ?? new CellPadding(0);
+		}
+
+		private XFont GetFont(Cell2 cell)
+		{
+			return (cell.Font ?? cell.Row.CellDefault.Font ?? CellDefault.Font ?? Font.Helvetica).ToXFont(cell.FontSize ?? 12);
+		}
+
+		private void DrawCell(XGraphics graphics, Page page, Cell2 cell, float x, float y, float width, float height)
+		{
+			var padding = GetPadding(cell);
+			var innerWidth = width - padding.Left - padding.Right;
+			var freeHeight = height - padding.Top - padding.Bottom - GetContentHeight(cell, width);
+			var top = y + padding.Top + (cell.VAlign == VAlign.Center ? freeHeight / 2 : cell.VAlign == VAlign.Bottom ? freeHeight : 0);
+
+			if (cell.BackgroundColor != null)
+			{
+				graphics.DrawRectangle(new XSolidBrush(cell.BackgroundColor.ToXColor()), x, y, width, height);
+			}
+
+			if (cell.Element != null)
+			{
+				var state = graphics.Save();
+
+				graphics.TranslateTransform(x + padding.Left, top);
+				cell.Element.Draw(graphics, page);
+				graphics.Restore(state);
+			}
+			else
+			{
+				var font = GetFont(cell);
+				var brush = new XSolidBrush(cell.TextColor?.ToXColor() ?? XColors.Black);
+
+				foreach (var line in WrapText(cell.Text, font, innerWidth))
+				{
+					var freeWidth = innerWidth - (float)MeasureContext.MeasureString(line, font).Width;
+					var left = x + padding.Left + (cell.Align == TextAlign.Center ? freeWidth / 2 : cell.Align == TextAlign.Right ? freeWidth : 0);
+
+					graphics.DrawString(line, font, brush, left, top, XStringFormats.TopLeft);
+					top += (float)font.GetHeight();
+				}
+			}
+
+			DrawBorderSide(graphics, cell.Border.Left, x, y, x, y + height);
+			DrawBorderSide(graphics, cell.Border.Top, x, y, x + width, y);
+			DrawBorderSide(graphics, cell.Border.Right, x + width, y, x + width, y + height);
+			DrawBorderSide(graphics, cell.Border.Bottom, x, y + height, x + width, y + height);
+		}
+
+		private void DrawBorderSide(XGraphics graphics, CellBorderSide side, float x1, float y1, float x2, float y2)
+		{
+			var lineStyle = side.LineStyle ?? Border.LineStyle;
+			var width = side.Width ?? Border.Width;
+
+			if (lineStyle != LineStyle.None && width > 0)
+			{
+				graphics.DrawLine(CreatePen(side.Color ?? Border.Color, width, lineStyle), x1, y1, x2, y2);
+			}
+		}
+
+		private static XPen CreatePen(Color color, float width, LineStyle lineStyle)
+		{
+			return new XPen(color?.ToXColor() ?? XColors.Black, width)
+			{
+				DashStyle = lineStyle == LineStyle.Dash ? XDashStyle.Dash : XDashStyle.Solid
+			};
+		}
+
+		private static XGraphics measureContext;
+
+		internal static XGraphics MeasureContext => measureContext ??= XGraphics.CreateMeasureContext(new XSize(2000, 2000), XGraphicsUnit.Point, XPageDirection.Downwards);
+
+		// Breaks the text into lines at line breaks and, word by word, where a line gets wider than the width.
+		private static List<string> WrapText(string text, XFont font, float width)
+		{
+			var lines = new List<string>();
+
+			foreach (var paragraph in (text ?? "").Replace("\r\n", "\n").Split('\r', '\n'))
+			{
+				var line = "";
+
+				foreach (var word in paragraph.Split(' '))
+				{
+					var candidate = line.Length == 0 ? word : line + " " + word;
+
+					if (line.Length > 0 && MeasureContext.MeasureString(candidate, font).Width > width)
+					{
+						lines.Add(line);
+						line = word;
+					}
+					else
+					{
+						line = candidate;
+					}
+				}
+
+				lines.Add(line);
+			}
+
+			return lines;
 		}
 	}
 
@@ -126,6 +359,11 @@ namespace ceTe.DynamicPDF.PageElements
 		}
 
 		internal IReadOnlyList<Row2> Items => rows;
+
+		internal void Add(Row2 row)
+		{
+			rows.Add(row);
+		}
 	}
 
 	/// <summary>
