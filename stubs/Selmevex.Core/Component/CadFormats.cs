@@ -338,6 +338,55 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
     /// </summary>
     public class DocumentPropertiesEditor : UITypeEditor
     {
+        /// <summary>
+        /// The editor opens a modal window.
+        /// </summary>
+        public override UITypeEditorEditStyle GetEditStyle(ITypeDescriptorContext context)
+        {
+            return UITypeEditorEditStyle.Modal;
+        }
+
+        /// <summary>
+        /// Opens a modal grid of names and values; OK gives the edited pairs, Cancel the old value.
+        /// </summary>
+        public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
+        {
+            // An unbound grid: Mono's grid fails to add rows to a bound list.
+            var grid = new System.Windows.Forms.DataGridView { Dock = System.Windows.Forms.DockStyle.Fill };
+            grid.Columns.Add("Name", "Name");
+            grid.Columns.Add("Value", "Value");
+            foreach (var pair in (IEnumerable<Framework.Configure.NameValuePair>)value ?? new Framework.Configure.NameValuePair[0])
+            {
+                grid.Rows.Add(pair.Name, pair.Value);
+            }
+
+            using (var form = new System.Windows.Forms.Form { Text = "Document Properties", Width = 400, Height = 300, StartPosition = System.Windows.Forms.FormStartPosition.CenterParent })
+            {
+                var ok = new System.Windows.Forms.Button { Text = "OK", DialogResult = System.Windows.Forms.DialogResult.OK, Dock = System.Windows.Forms.DockStyle.Right };
+                var cancel = new System.Windows.Forms.Button { Text = "Cancel", DialogResult = System.Windows.Forms.DialogResult.Cancel, Dock = System.Windows.Forms.DockStyle.Right };
+                var buttons = new System.Windows.Forms.Panel { Dock = System.Windows.Forms.DockStyle.Bottom, Height = 28 };
+                buttons.Controls.AddRange(new System.Windows.Forms.Control[] { ok, cancel });
+                form.Controls.Add(grid);
+                form.Controls.Add(buttons);
+                form.AcceptButton = ok;
+                form.CancelButton = cancel;
+                if (form.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                {
+                    return value;
+                }
+
+                var result = new Framework.Configure.NameValuePairs();
+                foreach (System.Windows.Forms.DataGridViewRow row in grid.Rows)
+                {
+                    var name = row.Cells[0].Value as string;
+                    if (!row.IsNewRow && !string.IsNullOrEmpty(name))
+                    {
+                        result.Add(new Framework.Configure.NameValuePair { Name = name, Value = row.Cells[1].Value as string });
+                    }
+                }
+                return result;
+            }
+        }
     }
 }
 

@@ -252,9 +252,15 @@ namespace Selmevex.Core.Framework.Configure
     [Serializable]
     public class NameValuePairs : List<NameValuePair>
     {
+        /// <summary>
+        /// Lets a recipe visitor see and change each value, which may name a file.
+        /// </summary>
         public void AcceptVisitor(ActionInfo owningActionInfo, FormatId formatId, IRecipeVisitor visitor, PreferenceKeyAttribute key)
         {
-            throw new NotImplementedException("J14");
+            foreach (var pair in this)
+            {
+                visitor.VisitFilenamePreference(owningActionInfo, formatId, key, pair.Value, value => pair.Value = value);
+            }
         }
     }
 }

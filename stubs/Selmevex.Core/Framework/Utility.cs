@@ -246,14 +246,23 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public static class RelativePathHelper
     {
+        /// <summary>
+        /// Gets the full path; a relative path is taken from the current directory.
+        /// </summary>
         public static string GetAbsolutePath(string path, ref bool isRelativePath)
         {
-            throw new NotImplementedException("J13");
+            isRelativePath = !Path.IsPathRooted(path);
+            return Path.GetFullPath(path);
         }
 
+        /// <summary>
+        /// Gets the path relative to the current directory.
+        /// </summary>
         public static string GetRelativePath(string path)
         {
-            throw new NotImplementedException("J13");
+            var directory = new Uri(Path.GetFullPath(Environment.CurrentDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
+            var relative = directory.MakeRelativeUri(new Uri(Path.GetFullPath(path))).ToString();
+            return Uri.UnescapeDataString(relative).Replace('/', Path.DirectorySeparatorChar);
         }
     }
 
@@ -262,13 +271,23 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public class ScriptPreprocessor
     {
+        private readonly IDictionary<string, string> variables;
+
         public ScriptPreprocessor(IDictionary<string, string> variables)
         {
+            this.variables = variables;
         }
 
+        /// <summary>
+        /// Replaces each $(Name) of a variable by its value; null stays null.
+        /// </summary>
         public string Process(string text)
         {
-            throw new NotImplementedException("J13");
+            foreach (var variable in variables)
+            {
+                text = text?.Replace("$(" + variable.Key + ")", variable.Value);
+            }
+            return text;
         }
     }
 
@@ -315,9 +334,17 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public class FileAttachments
     {
+        /// <summary>
+        /// Takes the files; when asked, a file that does not exist is refused.
+        /// </summary>
         public FileAttachments(IEnumerable<string> files, bool checkFileExists)
         {
-            throw new NotImplementedException("J14");
+            Files = files.ToList();
+            var missing = checkFileExists ? Files.FirstOrDefault(file => !File.Exists(file)) : null;
+            if (missing != null)
+            {
+                throw new FileNotFoundException($"The attached file '{missing}' does not exist.", missing);
+            }
         }
 
         public IEnumerable<string> Files { get; }
