@@ -3,10 +3,13 @@
 
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
+using System.Xml.Linq;
 using Selmevex.Core.Framework.Assembly;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.DynamicObjectModel;
+using Selmevex.Core.Framework.Fingerprints;
 using Selmevex.Core.Framework.Utility.Math;
 
 namespace Selmevex.Core.Framework.Assembly
@@ -35,14 +38,34 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
     {
         private readonly List<ICadDocDocument> documents = new List<ICadDocDocument>();
         private readonly List<ImportExportReport> reports = new List<ImportExportReport>();
+        private readonly Dictionary<int, CadEntity> entities = new Dictionary<int, CadEntity>();
+        private readonly List<CadComponent> components = new List<CadComponent>();
+        private readonly List<CadInstance> instances = new List<CadInstance>();
+        private readonly List<CadGdt> gdts = new List<CadGdt>();
+        private readonly List<CadView> views = new List<CadView>();
+        private readonly List<CadOccurrence> occurrences = new List<CadOccurrence>();
         private object shelvedData;
+        private int lastId;
+        private CadWorkspace workspace;
+        private CadComponent root;
+        private CadComponentOccurrence rootOccurrence;
+
+        /// <summary>
+        /// Creates an empty document.
+        /// </summary>
+        public CadDocument()
+        {
+            workspace = Register(new CadWorkspace(NextId(), ""));
+        }
 
         /// <summary>
         /// Loads a model file (the stand-in PRC, an XML description of the model).
         /// </summary>
         public static CadDocument Load(string path)
         {
-            throw new NotImplementedException("J1");
+            var document = new CadDocument();
+            document.ApplyOccurrenceOverrideColorMap(document.Read(path));
+            return document;
         }
 
         public ICadProduct GetProduct() => this;
@@ -77,51 +100,306 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
             return report;
         }
 
-        public ICadEntity Workspace => throw new NotImplementedException("J1");
-        public IEnumerable<ICadDagComponent> ComponentsNotDeleted => throw new NotImplementedException("J1");
-        public IEnumerable<ICadInstance> InstancesNotDeleted => throw new NotImplementedException("J1");
-        public IEnumerable<ICadGdtAnnotation> GdtAnnotationsNotDeleted => throw new NotImplementedException("J1");
-        public IEnumerable<ICadSupplementalGeometry> SupplementalGeometryNotDeleted => throw new NotImplementedException("J1");
-        public IEnumerable<ICadOccurrence> Occurrences => throw new NotImplementedException("J1");
-        public IEnumerable<ICadOccurrence> AllNonComponentOccurrences => throw new NotImplementedException("J1");
-        public ICadDagComponent RootComponentForExport => throw new NotImplementedException("J1");
-        public ICadComponentOccurrence RootOccurrenceForExport => throw new NotImplementedException("J1");
-        public IEnumerable<INamedView> Views => throw new NotImplementedException("J1");
-        public IEnumerable<INamedView> TopLevelViews => throw new NotImplementedException("J1");
-        public IEnumerable<INamedView> UserDefinedViews => throw new NotImplementedException("J1");
-        public IList<IEvaluatedAnimationSequence> Animations => throw new NotImplementedException("J1");
-        public IProcessPlanning ProcessPlanning => throw new NotImplementedException("J1");
-        public InspectionPlanningInfo InspectionPlanning => throw new NotImplementedException("J1");
-        public bool HasPartBodies => throw new NotImplementedException("J1");
-        public bool HasCollapsedAssemblies => throw new NotImplementedException("J1");
+        public ICadEntity Workspace => workspace;
+        public IEnumerable<ICadDagComponent> ComponentsNotDeleted => components;
+        public IEnumerable<ICadInstance> InstancesNotDeleted => instances;
+        public IEnumerable<ICadGdtAnnotation> GdtAnnotationsNotDeleted => gdts;
+        public IEnumerable<ICadSupplementalGeometry> SupplementalGeometryNotDeleted => Enumerable.Empty<ICadSupplementalGeometry>();
+        public IEnumerable<ICadOccurrence> Occurrences => occurrences;
+        public IEnumerable<ICadOccurrence> AllNonComponentOccurrences => occurrences.OfType<CadChildOccurrence>();
+        public ICadDagComponent RootComponentForExport => root;
+        public ICadComponentOccurrence RootOccurrenceForExport => rootOccurrence;
+        public IEnumerable<INamedView> Views => views;
+        public IEnumerable<INamedView> TopLevelViews => views.Where(v => v.OwnerComponent == null);
 
-        public IDynamicObject GetTopLevelObject() => throw new NotImplementedException("J2");
+        /// <summary>
+        /// Gets the views authored in the host; the model file's views are imported ones.
+        /// </summary>
+        public IEnumerable<INamedView> UserDefinedViews => Enumerable.Empty<INamedView>();
+        public IList<IEvaluatedAnimationSequence> Animations { get; } = new List<IEvaluatedAnimationSequence>();
+        public IProcessPlanning ProcessPlanning { get; } = new CadProcessPlanning();
+        public InspectionPlanningInfo InspectionPlanning => null;
 
-        public IEnumerable<IDynamicObject> GetDynamicObjectCollectionForExport(DynamicObjectTypeId objectTypeId) => throw new NotImplementedException("J2");
+        /// <summary>
+        /// Gets whether parts have bodies of their own occurrences; each part here has one body.
+        /// </summary>
+        public bool HasPartBodies => false;
 
-        public ICadPart PartById(int id) => throw new NotImplementedException("J1");
+        /// <summary>
+        /// Gets whether assemblies are marked to be collapsed; the model file has no such marks.
+        /// </summary>
+        public bool HasCollapsedAssemblies => false;
 
-        public ICadOccurrence OccurrenceByBreadcrumb(CadDocBreadCrumbPath breadcrumb) => throw new NotImplementedException("J1");
+        public IDynamicObject GetTopLevelObject() => workspace;
 
-        public ICadEntity FindEntityByCoreEntityId(CoreEntityId id) => throw new NotImplementedException("J1");
+        /// <summary>
+        /// Gets the model's objects of the type: the model itself, its assemblies, parts, bodies, instances, GD&amp;T,
+        /// views, 2D documents or their pages.
+        /// </summary>
+        public IEnumerable<IDynamicObject> GetDynamicObjectCollectionForExport(DynamicObjectTypeId objectTypeId)
+        {
+            var all = new IDynamicObject[] { workspace }.Concat(components).Concat(Parts.Select(p => p.Body)).Concat(instances)
+                .Concat(gdts).Concat(views).Concat(documents).Concat(documents.SelectMany(d => d.Pages));
+            return all.Where(o => o.ObjectType.Id == objectTypeId).ToArray();
+        }
 
-        public ICadFace FindFaceByCoreEntityId(CoreEntityId id) => throw new NotImplementedException("J1");
+        public ICadPart PartById(int id) => Parts.FirstOrDefault(p => p.Id == id);
 
-        public IEnumerable<ICadComponentOccurrence> FindFacePartOccurrencesByCoreEntityId(CoreEntityId id) => throw new NotImplementedException("J1");
+        /// <summary>
+        /// Finds the occurrence by the names of the occurrences from the root down to it, or null.
+        /// </summary>
+        public ICadOccurrence OccurrenceByBreadcrumb(CadDocBreadCrumbPath breadcrumb)
+        {
+            var occurrence = rootOccurrence != null && breadcrumb.Count > 0 && breadcrumb[0] == rootOccurrence.Name ? rootOccurrence : null;
+            foreach (var name in breadcrumb.Skip(1))
+            {
+                occurrence = occurrence?.Children.FirstOrDefault(c => c.Name == name);
+            }
+            return occurrence;
+        }
 
-        public IEnumerable<ICadEntity> GetOccurrencesForEntity(int entityId) => throw new NotImplementedException("J1");
+        public ICadEntity FindEntityByCoreEntityId(CoreEntityId id) => entities.TryGetValue(id.EntityId, out var entity) ? entity : null;
 
-        public IEnumerable<ICadOccurrence> GetChildOccurrencesForEntity(int entityId) => throw new NotImplementedException("J1");
+        public ICadFace FindFaceByCoreEntityId(CoreEntityId id) => Parts.FirstOrDefault(p => p.Id == id.ParentId)?.Body.FindFaceByPid(id.EntityId);
 
-        public EvaluatedNamedView GenerateEvaluatedNamedView(INamedView view, Dictionary<int, ICadOccurrence[]> occurrenceIdToSubTreeMap) => throw new NotImplementedException("J1");
+        public IEnumerable<ICadComponentOccurrence> FindFacePartOccurrencesByCoreEntityId(CoreEntityId id)
+        {
+            if (id.OccurrenceBreadcrumb != null && OccurrenceByBreadcrumb(id.OccurrenceBreadcrumb) is ICadComponentOccurrence occurrence)
+            {
+                return new[] { occurrence };
+            }
+            return PartById(id.ParentId)?.Occurrences ?? Enumerable.Empty<ICadComponentOccurrence>();
+        }
 
-        public ICadViewOccurrence CreateViewOccurrence(INamedView view, ICadComponentOccurrence parent) => throw new NotImplementedException("J1");
+        /// <summary>
+        /// Gets the occurrences of a component or an instance.
+        /// </summary>
+        public IEnumerable<ICadEntity> GetOccurrencesForEntity(int entityId) =>
+            occurrences.OfType<CadComponentOccurrence>().Where(o => o.DagComponent.Id == entityId || o.Instance?.Id == entityId);
 
-        public void PreserveOccurrenceAttributesIfNeeded() => throw new NotImplementedException("J1");
+        /// <summary>
+        /// Gets the occurrences of a GD&amp;T annotation, view or supplemental geometry.
+        /// </summary>
+        public IEnumerable<ICadOccurrence> GetChildOccurrencesForEntity(int entityId) =>
+            occurrences.OfType<CadChildOccurrence>().Where(o => o.ReferencedEntity.Id == entityId);
 
-        public void RebuildOccurrenceTree() => throw new NotImplementedException("J6");
+        /// <summary>
+        /// Evaluates a view: every component occurrence fully visible where its instance places it, with the view's colour
+        /// and opacity overrides.
+        /// </summary>
+        public EvaluatedNamedView GenerateEvaluatedNamedView(INamedView view, Dictionary<int, ICadOccurrence[]> occurrenceIdToSubTreeMap)
+        {
+            var componentOccurrences = occurrences.OfType<CadComponentOccurrence>().ToArray();
+            return new EvaluatedNamedView(
+                componentOccurrences.Select(o => new KeyValuePair<ICadEntity, bool>(o, true)).ToArray(),
+                componentOccurrences.Where(o => o.Instance != null)
+                    .Select(o => new KeyValuePair<ICadEntity, PlacementInfo>(o, new PlacementInfo { Placement = o.InstanceTransform })).ToArray(),
+                EvaluatedNamedView.BuildNewColorOverrideMap(this, view, false),
+                EvaluatedNamedView.BuildNewOpacityOverrideMap(this, view, false));
+        }
 
-        public void ApplyOccurrenceOverrideColorMap(Dictionary<CadDocBreadCrumbPath, Color4f> colors) => throw new NotImplementedException("J4");
+        public ICadViewOccurrence CreateViewOccurrence(INamedView view, ICadComponentOccurrence parent)
+        {
+            var occurrence = new CadViewOccurrence(NextId(), (CadView)view, parent);
+            Register(occurrence);
+            return occurrence;
+        }
+
+        /// <summary>
+        /// Keeps occurrence attributes through a collapse; occurrences here take their attributes from their component.
+        /// </summary>
+        public void PreserveOccurrenceAttributesIfNeeded()
+        {
+        }
+
+        /// <summary>
+        /// Builds the occurrence tree anew from the root component down through the instances.
+        /// </summary>
+        public void RebuildOccurrenceTree()
+        {
+            foreach (var occurrence in occurrences)
+            {
+                entities.Remove(occurrence.Id);
+            }
+            occurrences.Clear();
+            components.ForEach(c => c.OccurrenceList.Clear());
+            rootOccurrence = root == null ? null : BuildOccurrence(root, null, null);
+        }
+
+        /// <summary>
+        /// Sets the override colour of the part occurrences found by their breadcrumbs.
+        /// </summary>
+        public void ApplyOccurrenceOverrideColorMap(Dictionary<CadDocBreadCrumbPath, Color4f> colors)
+        {
+            foreach (var entry in colors)
+            {
+                if (OccurrenceByBreadcrumb(entry.Key) is CadPartOccurrence occurrence)
+                {
+                    occurrence.OverrideColor = entry.Value;
+                }
+            }
+        }
+
+        internal IEnumerable<CadPart> Parts => components.OfType<CadPart>();
+
+        internal CadWorkspace ModelEntity => workspace;
+
+        internal CadComponentOccurrence RootOccurrence => rootOccurrence;
+
+        internal IEnumerable<CadGdt> Gdts => gdts;
+
+        internal IEnumerable<CadView> ViewList => views;
+
+        /// <summary>
+        /// Reads a model file into the document, replacing its model; gives the override colours of its part occurrences.
+        /// </summary>
+        internal Dictionary<CadDocBreadCrumbPath, Color4f> Read(string path)
+        {
+            var model = XDocument.Load(path).Root;
+            entities.Clear();
+            components.Clear();
+            instances.Clear();
+            gdts.Clear();
+            views.Clear();
+            occurrences.Clear();
+            workspace = Register(new CadWorkspace(NextId(), (string)model.Attribute("name") ?? ""));
+            ReadAttributes(workspace, model);
+            var rootElement = ComponentElements(model).FirstOrDefault();
+            root = rootElement == null ? null : ReadComponent(rootElement);
+            foreach (var element in model.Elements("gdt"))
+            {
+                var owner = element.Attribute("part") == null ? root : FindComponent((string)element.Attribute("part"));
+                var gdt = Register(new CadGdt(NextId(), (string)element.Attribute("name"), owner));
+                gdt.Associations.AddRange(ModelFile.Numbers((string)element.Attribute("faces")).Select(pid => new CoreEntityId(EntityType.Face, (int)pid, owner.Id)));
+                gdts.Add(gdt);
+                ReadAttributes(gdt, element);
+            }
+            foreach (var element in model.Elements("view"))
+            {
+                var view = Register(new CadView(NextId(), (string)element.Attribute("name"), (bool?)element.Attribute("default") ?? false,
+                    ModelFile.Vector((string)element.Attribute("position")), ModelFile.Vector((string)element.Attribute("target")),
+                    ModelFile.Vector((string)element.Attribute("up")), (string)element.Attribute("projection") == "perspective"));
+                foreach (var color in element.Elements("color"))
+                {
+                    var id = new CoreEntityId(EntityType.Part, FindComponent((string)color.Attribute("part")).Id, 0);
+                    view.Overrides.Add(new KeyValuePair<ICoreFingerprint, Color4f>(new EntityIdFingerprint(id), ModelFile.ParseColor((string)color.Attribute("value"))));
+                }
+                views.Add(view);
+                ReadAttributes(view, element);
+            }
+            RebuildOccurrenceTree();
+            var overrides = new Dictionary<CadDocBreadCrumbPath, Color4f>();
+            if (rootElement != null)
+            {
+                ReadOverrides(rootElement, new List<string>(), overrides);
+            }
+            return overrides;
+        }
+
+        private static IEnumerable<XElement> ComponentElements(XElement element) => element.Elements().Where(e => e.Name == "assembly" || e.Name == "part");
+
+        private CadComponent FindComponent(string name) =>
+            components.FirstOrDefault(c => c.Name == name) ?? throw new FormatException($"The model has no part or assembly named '{name}'.");
+
+        private CadComponent ReadComponent(XElement element)
+        {
+            var name = (string)element.Attribute("name");
+            var component = components.FirstOrDefault(c => c.Name == name);
+            if (component != null)
+            {
+                return component;
+            }
+            if (element.Name == "part")
+            {
+                var part = new CadPart(NextId(), name) { Color = element.Attribute("color") == null ? null : ModelFile.ParseColor((string)element.Attribute("color")) };
+                var box = ModelFile.Numbers((string)element.Attribute("box") ?? "0,0,0,1,1,1");
+                part.Body = Register(new CadBody(NextId(), part, (int?)element.Attribute("faces") ?? 0,
+                    new BBox(new Vector3(box[0], box[1], box[2]), new Vector3(box[3], box[4], box[5]))));
+                component = part;
+            }
+            else
+            {
+                component = new CadComponent(NextId(), name, EntityType.Assembly, StandardDynamicObjectTypes.AssemblyType);
+            }
+            components.Add(Register(component));
+            ReadAttributes(component, element);
+            foreach (var childElement in ComponentElements(element))
+            {
+                var child = ReadComponent(childElement);
+                var instance = Register(new CadInstance(NextId(), child));
+                component.Children.Add(instance);
+                instances.Add(instance);
+            }
+            return component;
+        }
+
+        private static void ReadAttributes(CadEntity entity, XElement element)
+        {
+            foreach (var attribute in element.Elements("attribute"))
+            {
+                entity.SetUserAttribute((string)attribute.Attribute("name"), (string)attribute.Attribute("value"));
+            }
+        }
+
+        private static void ReadOverrides(XElement element, List<string> path, Dictionary<CadDocBreadCrumbPath, Color4f> overrides)
+        {
+            path = path.Concat(new[] { (string)element.Attribute("name") }).ToList();
+            if (element.Attribute("override") != null)
+            {
+                overrides[new CadDocBreadCrumbPath(path)] = ModelFile.ParseColor((string)element.Attribute("override"));
+            }
+            foreach (var child in ComponentElements(element))
+            {
+                ReadOverrides(child, path, overrides);
+            }
+        }
+
+        private CadComponentOccurrence BuildOccurrence(CadComponent component, CadInstance instance, CadComponentOccurrence parent)
+        {
+            var occurrence = Register(component is CadPart
+                ? new CadPartOccurrence(NextId(), component, instance, parent)
+                : (CadComponentOccurrence)new CadAssemblyOccurrence(NextId(), component, instance, parent));
+            component.OccurrenceList.Add(occurrence);
+            occurrence.GdtNodes.AddRange(gdts.Where(g => g.Owner == component).Select(g => Register(new CadGdtOccurrence(NextId(), g, occurrence))));
+            if (parent == null)
+            {
+                occurrence.ViewNodes.AddRange(views.Select(v => Register(new CadViewOccurrence(NextId(), v, occurrence))));
+            }
+            occurrence.Children.AddRange(component.Children.Select(i => BuildOccurrence((CadComponent)i.ReferencedEntity, i, occurrence)));
+            return occurrence;
+        }
+
+        private int NextId() => ++lastId;
+
+        private T Register<T>(T entity) where T : CadEntity
+        {
+            entities[entity.Id] = entity;
+            if (entity is CadOccurrence occurrence)
+            {
+                occurrences.Add(occurrence);
+            }
+            return entity;
+        }
+    }
+
+    /// <summary>
+    /// The process planning of a model file: no work instructions.
+    /// </summary>
+    internal class CadProcessPlanning : IProcessPlanning
+    {
+        public IDictionary<object, AdditionalSceneInfo> AdditionalSceneInfoCollection { get; } = new Dictionary<object, AdditionalSceneInfo>();
+
+        public IDictionary<object, IEnumerable<Tuple<ICadOccurrence, bool>>> StepAssignments { get; } = new Dictionary<object, IEnumerable<Tuple<ICadOccurrence, bool>>>();
+
+        public bool HasAdditionalSceneInfo() => false;
+
+        public DataTable GetWorkInstructionTable(ICadProduct product, out DynamicAttributeId workInstructionTableId, out string tableName, out string sourceLocation)
+        {
+            workInstructionTableId = default;
+            tableName = "";
+            sourceLocation = "";
+            return null;
+        }
     }
 }
 

@@ -8,6 +8,8 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Design;
+using System.Linq;
+using Selmevex.Core.Component.Cad.Implementation.Documents;
 using Selmevex.Core.Component.Cad.Implementation.FormatUtility;
 using Selmevex.Core.Framework.Documents;
 using Selmevex.Core.Framework.Formats;
@@ -129,7 +131,16 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         /// </summary>
         protected IOutputArgs ReadHoopsFile(string fileName, EInteropFormats format, ICadDocument cadDocument, int importActionId)
         {
-            throw new NotImplementedException("J4, J6");
+            try
+            {
+                // The override colours of the file's part occurrences are shelved for the caller to apply.
+                cadDocument.ShelveTemporaryData(((CadDocument)cadDocument).Read(fileName));
+                return new CoreOutputArgs { Success = true };
+            }
+            catch (Exception exception)
+            {
+                return new CoreOutputArgs { ErrorMessage = $"Cannot read {fileName}: {exception.Message}" };
+            }
         }
     }
 
@@ -176,9 +187,20 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
     /// </summary>
     public class PrcGuidNameMap
     {
+        private readonly Dictionary<int, List<string>> names;
+
+        internal PrcGuidNameMap(Dictionary<int, List<string>> names)
+        {
+            this.names = names;
+        }
+
+        /// <summary>
+        /// Gets the names of the PRC nodes written for the entity: an occurrence's path of names from the root,
+        /// else the entity's name.
+        /// </summary>
         public List<string> LookupEntityGuidName(ICadEntity entity, GuidLookupType lookupType)
         {
-            throw new NotImplementedException("J1");
+            return names.TryGetValue(entity.Id, out var entityNames) ? new List<string>(entityNames) : new List<string> { entity.Name };
         }
     }
 
@@ -295,19 +317,26 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         {
         }
 
+        /// <summary>
+        /// Caps are cut where a view has clipping planes.
+        /// </summary>
         public bool DocumentContainsCaps(ICadDocument cadDocument)
         {
-            throw new NotImplementedException("J1");
+            return cadDocument.GetProduct().Views.Any(v => v.ClippingPlanes.Any());
         }
 
+        /// <summary>
+        /// Adds caps to the views that clip; the model file's views do not clip, so there are none to add.
+        /// </summary>
         public void AddLightWeightViewCaps(ICadDocument cadDocument, Color capColor, bool useOccurrenceColors, bool compress, ProgressTracker progressTracker)
         {
-            throw new NotImplementedException("J1");
         }
 
+        /// <summary>
+        /// Deletes the caps added for an export; none were added.
+        /// </summary>
         public void DeleteTemporaryLightWeightViewCaps(ICadDocument cadDocument)
         {
-            throw new NotImplementedException("J1");
         }
     }
 
@@ -316,9 +345,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
     /// </summary>
     public static class FormatHelpers
     {
+        /// <summary>
+        /// Gives a document whose collapsed assemblies are merged; the model file marks none, so it is the document itself.
+        /// </summary>
         public static ICadDocument CopyAndCollapseAssemblies(ICadDocument cadDocument)
         {
-            throw new NotImplementedException("J1");
+            return cadDocument;
         }
     }
 
@@ -371,6 +403,7 @@ namespace Selmevex.Core.Framework.Attributes
 
 namespace Selmevex.Core.Component.Cad.Prc
 {
+    using Selmevex.Core.Component.Cad.Implementation.Formats;
     using Selmevex.Core.Framework.TranslationLogging;
 
     /// <summary>
@@ -392,10 +425,23 @@ namespace Selmevex.Core.Component.Cad.Prc
     /// </summary>
     public class CPrcExport
     {
+        /// <summary>
+        /// Writes the document's model file and shelves on the document the names, face indices and face colours it wrote.
+        /// </summary>
         public IOutputArgs CreatePrcFile(ICadDocument cadDocument, string fileName, ExportOptions exportOptions, bool writeNamedViewpoints,
             ProgressTracker progressTracker, TranslationLogger logger)
         {
-            throw new NotImplementedException("J5");
+            var document = (CadDocument)cadDocument;
+            ModelFile.Write(document, fileName, writeNamedViewpoints);
+            var faces = document.Parts.SelectMany(p => p.Body.Faces.Select((face, index) => (id: new CoreEntityId(EntityType.Face, face.FacePid, p.Id), face, index))).ToArray();
+            cadDocument.ShelveTemporaryData(new PrcShelveData
+            {
+                GuidNameMap = new PrcGuidNameMap(document.Occurrences.OfType<CadComponentOccurrence>()
+                    .ToDictionary(o => o.Id, o => new List<string> { string.Join("/", o.Breadcrumb) })),
+                FaceToIndexMap = faces.ToDictionary(f => f.id, f => f.index),
+                FaceToColorMap = faces.ToDictionary(f => f.id, f => f.face.ShownColor)
+            });
+            return new CoreOutputArgs { Success = true };
         }
     }
 }

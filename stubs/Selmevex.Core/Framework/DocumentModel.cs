@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
+using System.Linq;
 using Selmevex.Core.Framework.Assembly;
 using Selmevex.Core.Framework.DynamicObjectModel;
 using Selmevex.Core.Framework.Fingerprints;
@@ -325,34 +326,55 @@ namespace Selmevex.Core.Framework.Documents
     /// </summary>
     public class EvaluatedNamedView
     {
-        public IEnumerable<KeyValuePair<ICadEntity, bool>> GetOnlyFullyVisibleOccurrences()
+        private readonly IEnumerable<KeyValuePair<ICadEntity, bool>> visible;
+        private readonly IEnumerable<KeyValuePair<ICadEntity, PlacementInfo>> placement;
+        private readonly IEnumerable<KeyValuePair<ICadEntity, Color4f>> colors;
+        private readonly IEnumerable<KeyValuePair<ICadEntity, float>> opacities;
+
+        public EvaluatedNamedView(IEnumerable<KeyValuePair<ICadEntity, bool>> visible, IEnumerable<KeyValuePair<ICadEntity, PlacementInfo>> placement,
+            IEnumerable<KeyValuePair<ICadEntity, Color4f>> colors, IEnumerable<KeyValuePair<ICadEntity, float>> opacities)
         {
-            throw new NotImplementedException("J1");
+            this.visible = visible;
+            this.placement = placement;
+            this.colors = colors;
+            this.opacities = opacities;
         }
 
-        public IEnumerable<KeyValuePair<ICadEntity, PlacementInfo>> GetPlacement()
-        {
-            throw new NotImplementedException("J1");
-        }
+        public IEnumerable<KeyValuePair<ICadEntity, bool>> GetOnlyFullyVisibleOccurrences() => visible;
 
-        public IEnumerable<KeyValuePair<ICadEntity, Color4f>> GetAllColorOverrides()
-        {
-            throw new NotImplementedException("J1");
-        }
+        public IEnumerable<KeyValuePair<ICadEntity, PlacementInfo>> GetPlacement() => placement;
 
-        public IEnumerable<KeyValuePair<ICadEntity, float>> GetAllOpacityOverrides()
-        {
-            throw new NotImplementedException("J1");
-        }
+        public IEnumerable<KeyValuePair<ICadEntity, Color4f>> GetAllColorOverrides() => colors;
 
+        public IEnumerable<KeyValuePair<ICadEntity, float>> GetAllOpacityOverrides() => opacities;
+
+        /// <summary>
+        /// Maps each occurrence that the view's colour overrides reach (through the occurrence or its component) to its colour.
+        /// </summary>
         public static Dictionary<ICadEntity, Color4f> BuildNewColorOverrideMap(ICadDocument cadDocument, INamedView view, bool partOccurrencesOnly)
         {
-            throw new NotImplementedException("J1");
+            var map = new Dictionary<ICadEntity, Color4f>();
+            var product = cadDocument.GetProduct();
+            foreach (var entry in view.ColorOverride)
+            {
+                var entity = entry.Key is EntityIdFingerprint fingerprint && fingerprint.EntityId.EntityType != EntityType.Face
+                    ? product.FindEntityByCoreEntityId(fingerprint.EntityId)
+                    : null;
+                var occurrences = entity is ICadDagComponent component ? component.Occurrences : new[] { entity as ICadComponentOccurrence };
+                foreach (var occurrence in occurrences.Where(o => o != null && (!partOccurrencesOnly || o is ICadPartOccurrence)))
+                {
+                    map[occurrence] = entry.Value;
+                }
+            }
+            return map;
         }
 
+        /// <summary>
+        /// Maps each occurrence whose override colour is not opaque to its opacity.
+        /// </summary>
         public static Dictionary<ICadEntity, float> BuildNewOpacityOverrideMap(ICadDocument cadDocument, INamedView view, bool partOccurrencesOnly)
         {
-            throw new NotImplementedException("J1");
+            return BuildNewColorOverrideMap(cadDocument, view, partOccurrencesOnly).Where(e => e.Value.A < 1f).ToDictionary(e => e.Key, e => e.Value.A);
         }
     }
 

@@ -7,6 +7,7 @@ using System.Drawing;
 using Selmevex.Core.Component.Render.Implementation.Toolkits;
 using Selmevex.Core.Framework.Documents.Script.Commands;
 using Selmevex.Core.Framework.DynamicObjectModel;
+using Selmevex.Core.Framework.Utility;
 
 namespace Selmevex.Core.Framework.Documents
 {
@@ -44,7 +45,7 @@ namespace Selmevex.Core.Framework.Documents
         /// </summary>
         public static string GetEntityName(ICadEntity entity, Dictionary<string, bool> existingViewNames)
         {
-            throw new NotImplementedException("J1");
+            return entity is INamedView view ? CoreFileUtility.SanitizeViewName(existingViewNames, view.PublishedName) : entity.Name;
         }
     }
 

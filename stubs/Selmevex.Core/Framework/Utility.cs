@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -167,19 +168,35 @@ namespace Selmevex.Core.Framework.Utility
             throw new NotImplementedException("J8");
         }
 
+        /// <summary>
+        /// Makes a name fit in a quoted script string: quotes, backslashes and control characters become '_'.
+        /// </summary>
         public static string SanitizeName(string name)
         {
-            throw new NotImplementedException("J1");
+            return new string((name ?? "").Select(c => c == '\'' || c == '"' || c == '\\' || char.IsControl(c) ? '_' : c).ToArray());
         }
 
+        /// <summary>
+        /// Sanitizes a view name and makes it unique among the names given so far (appending 1, 2, ...), and records it.
+        /// </summary>
         public static string SanitizeViewName(Dictionary<string, bool> existingNames, string name)
         {
-            throw new NotImplementedException("J1");
+            var sanitized = SanitizeName(name);
+            var unique = sanitized;
+            for (var i = 1; existingNames.ContainsKey(unique); i++)
+            {
+                unique = sanitized + i.ToString(CultureInfo.InvariantCulture);
+            }
+            existingNames[unique] = true;
+            return unique;
         }
 
+        /// <summary>
+        /// Gives the name of an animation's view: the sanitized name with the view's id.
+        /// </summary>
         public static string SanitizeAnimationViewName(string name, int viewId)
         {
-            throw new NotImplementedException("J1");
+            return SanitizeName(name) + "_" + viewId.ToString(CultureInfo.InvariantCulture);
         }
     }
 
@@ -195,7 +212,11 @@ namespace Selmevex.Core.Framework.Utility
 
         public static string BitmapToBase64(Image image, ImageFormat format)
         {
-            throw new NotImplementedException("J3");
+            using (var stream = new MemoryStream())
+            {
+                image.Save(stream, format);
+                return Convert.ToBase64String(stream.ToArray());
+            }
         }
     }
 
@@ -288,9 +309,13 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public static class NameHelpers
     {
+        /// <summary>
+        /// Replaces the characters a file name may not hold (on any system) with '_'.
+        /// </summary>
         public static string MakeValidFileName(string name)
         {
-            throw new NotImplementedException("J3");
+            var invalid = Path.GetInvalidFileNameChars().Concat("<>:\"/\\|?*");
+            return new string(name.Select(c => invalid.Contains(c) || char.IsControl(c) ? '_' : c).ToArray());
         }
     }
 
