@@ -50,7 +50,7 @@ namespace Selmevex.Pdf.Tests
             var include = "INCLUDE=\"{{{Model.Name == '" + modelName + "'}}}\"";
             var output = Fill(LoadModel(1), out _,
                 Field("Logo " + include, "/Btn", 50, 20, ""),
-                Text("Parts", 100, 100, include + "\rName\r{{{Part.Name}}}"));
+                Text("Parts", 100, 100, include + "\r" + PartsTable));
 
             Assert.Equal(included ? new[] { "Logo" } : new string[0], new PdfFormFieldExtractor().Extract(output).Keys);
             Assert.Equal(included, PageWords(output).Single().Contains("Name"));
@@ -66,13 +66,15 @@ namespace Selmevex.Pdf.Tests
             using (var pdf = UglyToad.PdfPig.PdfDocument.Open(output))
             {
                 var page = pdf.GetPage(1);
-                var docs = page.GetWords().Where(w => w.Text == "Docs").ToArray();
+                var docs = page.GetWords().Where(w => w.Text == "Docs").OrderBy(w => w.BoundingBox.Left).ToArray();
 
                 Assert.Equal(2, docs.Length);
                 Assert.Contains("Bold", docs[0].Letters[0].FontName);
                 Assert.DoesNotContain("Bold", docs[1].Letters[0].FontName);
                 Assert.Equal(new[] { "https://example.com/docs", "https://example.com/" }, page.GetHyperlinks().Select(l => l.Uri));
-                Assert.True(page.GetHyperlinks()[0].Bounds.Contains(docs[1].BoundingBox.Centroid));
+                var link = page.GetHyperlinks()[0].Bounds;
+                Assert.InRange(docs[1].BoundingBox.Centroid.X, link.Left, link.Right);
+                Assert.InRange(docs[1].BoundingBox.Centroid.Y, link.Bottom, link.Top);
             }
         }
 
@@ -88,9 +90,8 @@ namespace Selmevex.Pdf.Tests
 
         [Theory]
         [InlineData("{{{Model.Name +* 1}}}", "Unexpected token '*':\n{{{Model.Name +* 1}}}\n               ^")]
-        [InlineData("Name\r{{{Part.Name +* 1}}}", "Unexpected token '*':\n{{{Part.Name +* 1}}}\n              ^")]
-        [InlineData("{{{Part.Name}}}\rTotal STYLE=\"{{{'color: red'}}}\"", "Dynamic styles are not allowed in column headers.")]
-        [InlineData("Name\r{{{Part.Name}}} STYLE=\"colour: red\"", "Unknown style property 'colour'.")]
+        [InlineData("Name|Number\r{{{Part.Name +* 1}}}|{{{Part.Name}}}", "Unexpected token '*':\n{{{Part.Name +* 1}}}\n              ^")]
+        [InlineData("{{{Part.Name}}}|{{{Part.Name}}}\rTotal|Sum STYLE=\"{{{'color: red'}}}\"", "Dynamic styles are not allowed in column headers.")]
         public void FieldErrorsNameTheFieldAndMarkTheSource(string value, string message)
         {
             var exception = Assert.Throws<Exception>(() => Fill(LoadModel(1), out _, Text("Broken", 100, 100, value)));

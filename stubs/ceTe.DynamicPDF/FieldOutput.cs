@@ -69,6 +69,13 @@ namespace ceTe.DynamicPDF.Forms
 				{
 					remove = field.Output != FormFieldOutput.Retain;
 
+					if (field.Name != field.OriginalName)
+					{
+						// The partial name is what follows the parent's part of the full name.
+						var parentLength = field.OriginalName.Length - dictionary.Elements.GetString("/T").Length;
+						dictionary.Elements["/T"] = new PdfString(field.Name.Substring(parentLength), PdfStringEncoding.Unicode);
+					}
+
 					if (!remove && field.Value != field.OriginalValue)
 					{
 						// The old appearance no longer shows the value: the viewer draws the new one.

@@ -70,7 +70,7 @@ namespace ceTe.DynamicPDF.Forms
 	{
 		internal FormField(string name)
 		{
-			Name = name;
+			Name = OriginalName = name;
 		}
 
 		/// <summary>
@@ -127,6 +127,11 @@ namespace ceTe.DynamicPDF.Forms
 		/// Gets or sets the name of the field.
 		/// </summary>
 		public string Name { get; set; }
+
+		/// <summary>
+		/// Gets the full name the field has in the existing PDF document.
+		/// </summary>
+		internal string OriginalName { get; }
 
 		/// <summary>
 		/// Gets or sets the value of the field.

@@ -193,7 +193,7 @@ namespace ceTe.DynamicPDF.Merger
 
 			foreach (var field in Form.Fields.Reverse())
 			{
-				fields[field.Name] = field;
+				fields[field.OriginalName] = field;
 			}
 
 			using (var output = PdfReader.Open(new MemoryStream(document.Data), PdfDocumentOpenMode.Modify))
