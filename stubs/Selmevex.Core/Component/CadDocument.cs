@@ -45,7 +45,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
         private readonly List<CadView> views = new List<CadView>();
         private readonly List<CadOccurrence> occurrences = new List<CadOccurrence>();
         private object shelvedData;
-        private int lastId;
         private CadWorkspace workspace;
         private CadComponent root;
         private CadComponentOccurrence rootOccurrence;
@@ -369,7 +368,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
             return occurrence;
         }
 
-        private int NextId() => ++lastId;
+        private int NextId() => CadDocDocument.NewId();
 
         private T Register<T>(T entity) where T : CadEntity
         {
@@ -414,6 +413,7 @@ namespace Selmevex.Core.Framework.Documents
             RotationAngleSetting pageRotation, bool isImageSizeConstrained)
         {
             Id = CadDocDocument.NewId();
+            ObjectType = StandardDynamicObjectTypes.DocumentPageType;
             this.pageNumber = pageNumber;
             this.image = image;
         }
@@ -440,6 +440,7 @@ namespace Selmevex.Core.Framework.Documents
             string name, string pathToPdfFile, int truePageCount)
         {
             Id = NewId();
+            ObjectType = StandardDynamicObjectTypes.DocumentType;
             Pages = pages;
             Name = name;
             PathToPdfFile = pathToPdfFile;
@@ -462,7 +463,7 @@ namespace Selmevex.Core.Framework.Documents
         public string GetAttributeValueAsText(DynamicAttributeId attributeId) => Convert.ToString(GetAttributeValue(attributeId), System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>
-        /// Gives the next id of an imported document or page.
+        /// Gives the next entity id, unique across documents, pages and models.
         /// </summary>
         internal static int NewId() => System.Threading.Interlocked.Increment(ref lastId);
     }
