@@ -161,6 +161,8 @@ namespace ceTe.DynamicPDF.PageElements
 	/// </summary>
 	public class Image : PageElement
 	{
+		private XImage xImage;
+
 		/// <summary>
 		/// Creates an image element from a bitmap at a position and scale.
 		/// </summary>
@@ -224,6 +226,5 @@ namespace ceTe.DynamicPDF.PageElements
 			return xImage;
 		}
 
-		private XImage xImage;
 	}
 }

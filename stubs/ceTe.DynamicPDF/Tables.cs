@@ -13,6 +13,8 @@ namespace ceTe.DynamicPDF.PageElements
 	/// </summary>
 	public class Table2 : PageElement
 	{
+		private static XGraphics measureContext;
+
 		/// <summary>
 		/// Creates an empty table in the given area.
 		/// </summary>
@@ -294,8 +296,6 @@ namespace ceTe.DynamicPDF.PageElements
 				DashStyle = lineStyle == LineStyle.Dash ? XDashStyle.Dash : XDashStyle.Solid
 			};
 		}
-
-		private static XGraphics measureContext;
 
 		internal static XGraphics MeasureContext => measureContext ??= XGraphics.CreateMeasureContext(new XSize(2000, 2000), XGraphicsUnit.Point, XPageDirection.Downwards);
 

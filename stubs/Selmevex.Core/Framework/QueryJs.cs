@@ -183,6 +183,9 @@ namespace Selmevex.Core.Framework.Documents
             this.optimizer = optimizer;
         }
 
+        /// <summary>
+        /// Parses a source into its literal text and {{{ js }}} segments; a syntax error is a QueryJsException at its source index.
+        /// </summary>
         public QueryJsAstNode Parse(string source)
         {
             var segments = new List<QueryJsSegment>();
@@ -258,7 +261,7 @@ namespace Selmevex.Core.Framework.Documents
     /// </summary>
     public class QueryJsInterpreter
     {
-        private readonly Engine engine = new Engine();
+        private readonly Engine engine = new Engine(options => options.CatchClrExceptions());
         private readonly Func<DynamicObjectTypeId, string, DynamicAttributeId> getAttributeIdByName;
         private readonly Func<IDynamicObject, DynamicAttributeId, object> getAttributeValue;
         private readonly Func<IDynamicObject, int, int, int, int, int, RenderMode, bool?, Bitmap> generateImage;
@@ -309,6 +312,9 @@ namespace Selmevex.Core.Framework.Documents
         /// </summary>
         public string Warning => undefinedSources.Count == 0 ? null : "Undefined values came from: " + string.Join(", ", undefinedSources);
 
+        /// <summary>
+        /// Sets the types Interpret may give; a bool is given as text where only text is allowed.
+        /// </summary>
         public void SetAllowedReturnTypes(params Type[] types)
         {
             allowedReturnTypes = types;
@@ -338,6 +344,9 @@ namespace Selmevex.Core.Framework.Documents
             return CheckReturnType(text.ToString(), 0);
         }
 
+        /// <summary>
+        /// Goes back to the first row of the current record's table data.
+        /// </summary>
         public void ResetTableData()
         {
             TableRowNumber = 1;
@@ -575,11 +584,17 @@ namespace Selmevex.Core.Framework.Documents
     {
         private static readonly QueryJsExpressionValueParser preserveParser = new QueryJsExpressionValueParser("PRESERVE");
 
+        /// <summary>
+        /// Gets the object's value of the attribute, or null when the attribute is deleted.
+        /// </summary>
         public static object GetAttributeValue(IDynamicObject dynamicObject, DynamicAttributeId attributeId)
         {
             return dynamicObject.IsAttributeDeleted(attributeId) ? null : dynamicObject.GetAttributeValue(attributeId);
         }
 
+        /// <summary>
+        /// Gets the display names of the object's attributes that are not deleted.
+        /// </summary>
         public static IEnumerable<string> GetAttributeNames(IDynamicObject dynamicObject)
         {
             return dynamicObject.ObjectType.Attributes.Where(a => !dynamicObject.IsAttributeDeleted(a.Id)).Select(a => a.DisplayName);
@@ -765,6 +780,9 @@ namespace Selmevex.Core.Framework.Documents
     /// </summary>
     public class CssParser : ICssParser
     {
+        /// <summary>
+        /// Parses the declarations; an unknown property or a bad value is a CssParserException.
+        /// </summary>
         public CssProperties Parse(string css)
         {
             var properties = new CssProperties();
