@@ -1,4 +1,5 @@
-// Stand-in for the Selmevex Core host's renderer (host program, not part of this repository).
+// Stand-in for the Selmevex Core host's renderer (host program, not part of this repository): instead of
+// rendering, it draws the name of the view, object or annotation on a bitmap of the asked size and background.
 
 using System;
 using System.Collections.Generic;
@@ -15,6 +16,19 @@ namespace Selmevex.Core.Component.Render.Implementation.Toolkits
     /// </summary>
     public class ImageGeneratorSpecification
     {
+        private readonly string key;
+
+        /// <summary>
+        /// Describes a generator by its image size, background, render mode and GD&amp;T showing.
+        /// </summary>
+        public ImageGeneratorSpecification(int width, int height, Color background, RenderMode renderMode, bool showGdt)
+        {
+            key = string.Join("/", width, height, background.ToArgb(), renderMode, showGdt);
+        }
+
+        public override bool Equals(object obj) => obj is ImageGeneratorSpecification other && other.key == key;
+
+        public override int GetHashCode() => key.GetHashCode();
     }
 
     /// <summary>
@@ -22,17 +36,36 @@ namespace Selmevex.Core.Component.Render.Implementation.Toolkits
     /// </summary>
     public class ViewImageGenerator : IViewImageGenerator
     {
+        private readonly int width;
+
+        private readonly int height;
+
+        private readonly Color background;
+
+        /// <summary>
+        /// Prepares to make images of the given size and background.
+        /// </summary>
         public ViewImageGenerator(bool showGdt, int width, int height, Color background, Color capColor, bool illustration, ICadDocument cadDocument)
         {
+            this.width = width;
+            this.height = height;
+            this.background = background;
         }
 
+        /// <summary>
+        /// Prepares to make images of the size and background given as text (a background as #RRGGBB).
+        /// </summary>
         public ViewImageGenerator(bool showGdt, string width, string height, string background, Color capColor, bool illustration, ICadDocument cadDocument)
+            : this(showGdt, int.Parse(width), int.Parse(height), ColorTranslator.FromHtml(background), capColor, illustration, cadDocument)
         {
         }
 
+        /// <summary>
+        /// Makes the image of a view.
+        /// </summary>
         public Bitmap GenerateImage(INamedView view)
         {
-            throw new NotImplementedException("J1");
+            return DrawName(view.Name, width, height, background);
         }
 
         /// <summary>
@@ -42,7 +75,31 @@ namespace Selmevex.Core.Component.Render.Implementation.Toolkits
             int width, int height, int r, int g, int b, Color capColor, RenderMode renderMode, bool showGdtInFront,
             ReducedPointFont pointFont, bool removeUndesiredIllustrationLines, ICadDocument cadDocument)
         {
-            throw new NotImplementedException("J2");
+            var background = Color.FromArgb(r, g, b);
+            var specification = new ImageGeneratorSpecification(width, height, background, renderMode, showGdtInFront);
+            if (!generators.TryGetValue(specification, out var generator))
+            {
+                generator = new ViewImageGenerator(showGdtInFront, width, height, background, capColor, renderMode == RenderMode.Illustration, cadDocument);
+                generators[specification] = generator;
+            }
+
+            return context is INamedView view ? generator.GenerateImage(view) : DrawName((context as ICadEntity)?.Name ?? context.ObjectType.DisplayName, width, height, background);
+        }
+
+        /// <summary>
+        /// Draws a name in the middle of a new bitmap, in black or white, whichever stands out on the background.
+        /// </summary>
+        internal static Bitmap DrawName(string name, int width, int height, Color background)
+        {
+            var bitmap = new Bitmap(width, height);
+            using (var graphics = Graphics.FromImage(bitmap))
+            using (var font = new Font(FontFamily.GenericSansSerif, Math.Max(6, height / 10), GraphicsUnit.Pixel))
+            using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+            {
+                graphics.Clear(background);
+                graphics.DrawString(name, font, background.GetBrightness() < 0.5 ? Brushes.White : Brushes.Black, new RectangleF(0, 0, width, height), format);
+            }
+            return bitmap;
         }
 
         public void Dispose()
@@ -55,5 +112,12 @@ namespace Selmevex.Core.Component.Render.Implementation.Toolkits
     /// </summary>
     public class GdtImageGenerator
     {
+        /// <summary>
+        /// Makes the image of an annotation.
+        /// </summary>
+        public Bitmap GenerateImage(ICadGdtAnnotation annotation, int width, int height, Color background)
+        {
+            return ViewImageGenerator.DrawName(annotation.Name, width, height, background);
+        }
     }
 }

@@ -299,14 +299,22 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public static class JsonHelpers
     {
+        /// <summary>
+        /// Parses a JSON object into its property names and their values as JavaScript text
+        /// (true, 200, an array as its comma-separated items).
+        /// </summary>
         public static Dictionary<string, string> ParseJsonParameters(string json)
         {
-            throw new NotImplementedException("J2");
+            var parsed = (Jint.Native.Object.ObjectInstance)new Jint.Native.Json.JsonParser(new Jint.Engine()).Parse(json);
+            return parsed.GetOwnProperties().ToDictionary(p => p.Key.ToString(), p => Jint.Runtime.TypeConverter.ToString(p.Value.Value));
         }
 
+        /// <summary>
+        /// Splits a comma-separated list of attribute names; null when no list is given (all attributes allowed).
+        /// </summary>
         public static IEnumerable<string> ParseAllowedAttributes(string text)
         {
-            throw new NotImplementedException("J2");
+            return text?.Split(',').Select(name => name.Trim()).Where(name => name.Length > 0).ToList();
         }
     }
 

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 
 namespace Selmevex.Core.Framework.Writer
 {
@@ -191,9 +192,63 @@ namespace Selmevex.Core.Framework.Writer
         {
         }
 
+        /// <summary>
+        /// Puts each property and list item of the JSON text on its own line, indented by its depth;
+        /// the text may be a fragment (an object not yet closed).
+        /// </summary>
         public string PrettyPrint(string json)
         {
-            throw new NotImplementedException("J2");
+            var result = new StringBuilder(json.Length * 2);
+            var depth = 0;
+            var inString = false;
+            for (var i = 0; i < json.Length; i++)
+            {
+                var c = json[i];
+                if (inString)
+                {
+                    result.Append(c);
+                    if (c == '\\')
+                    {
+                        result.Append(json[++i]);
+                    }
+                    inString = c != '"';
+                    continue;
+                }
+
+                switch (c)
+                {
+                    case '{':
+                    case '[':
+                        result.Append(c).Append(NewLine(++depth));
+                        break;
+                    case '}':
+                    case ']':
+                        result.Append(NewLine(--depth)).Append(c);
+                        break;
+                    case ',':
+                        result.Append(c).Append(NewLine(depth));
+                        break;
+                    case ':':
+                        result.Append(": ");
+                        break;
+                    case '"':
+                        inString = true;
+                        result.Append(c);
+                        break;
+                    default:
+                        if (!char.IsWhiteSpace(c))
+                        {
+                            result.Append(c);
+                        }
+                        break;
+                }
+            }
+            return result.ToString();
+        }
+
+        private static string NewLine(int depth)
+        {
+            return "\r\n" + new string(' ', 4 * depth);
         }
     }
 }
