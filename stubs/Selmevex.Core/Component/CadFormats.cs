@@ -233,60 +233,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
     }
 
     /// <summary>
-    /// The host's native PDF library.
-    /// </summary>
-    public static class CPdfLibrary
-    {
-        public static IOutputArgs WriteToPdfFile(ICadDocument cadDocument, string prcFile, string javaScriptFile, string pdfFile,
-            IPdfExportPreferences preferences, ProgressTracker progressTracker, PrcGuidNameMap guidNameMap)
-        {
-            throw new NotImplementedException("J1");
-        }
-
-        public static IOutputArgs WritePdfWithTemplate(ICadDocument cadDocument, string prcFile, string javaScriptFile, string pdfFile,
-            IPdfExportPreferences preferences, string xfaDataSets, string dataJavascript, IPdfAcroTemplateData acroData,
-            ProgressTracker progressTracker, PrcGuidNameMap guidNameMap)
-        {
-            throw new NotImplementedException("J2");
-        }
-
-        public static string SearchTemplateForScriptWithToken(string templateFile, string token, out int scriptIndex, out bool isXfaTemplate)
-        {
-            throw new NotImplementedException("J2");
-        }
-
-        public static bool FindOutIfPdfFileWants3DPrcData(string pdfFile)
-        {
-            throw new NotImplementedException("J2");
-        }
-
-        public static IOutputArgs DumpEmbedded3dFiles(string pdfFile, string prcFile, string password)
-        {
-            throw new NotImplementedException("J4");
-        }
-
-        public static byte[] GetXfaDatasets(string pdfFile)
-        {
-            throw new NotImplementedException("J10");
-        }
-
-        public static byte[] GetXfaTemplate(string pdfFile)
-        {
-            throw new NotImplementedException("J10");
-        }
-
-        public static bool AddProperty(string pdfFile, PdfProperty property)
-        {
-            throw new NotImplementedException("J9");
-        }
-
-        public static List<PdfProperty> GetProperties(string pdfFile)
-        {
-            throw new NotImplementedException("J9");
-        }
-    }
-
-    /// <summary>
     /// Adds cross-section caps to a document's views.
     /// </summary>
     public class CapTool : ICapTool
