@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -162,24 +163,54 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public static class CoreFileUtility
     {
+        /// <summary>
+        /// Deletes a temporary file, trying again a few times while it is still in use.
+        /// </summary>
         public static void DeleteTemporaryFileWithRetry(string path)
         {
-            throw new NotImplementedException("J8");
+            for (var attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    File.Delete(path);
+                    return;
+                }
+                catch (IOException) when (attempt < 5)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
         }
 
+        /// <summary>
+        /// Makes a name fit in a quoted script string: quotes, backslashes and control characters become '_'.
+        /// </summary>
         public static string SanitizeName(string name)
         {
-            throw new NotImplementedException("J1");
+            return new string((name ?? "").Select(c => c == '\'' || c == '"' || c == '\\' || char.IsControl(c) ? '_' : c).ToArray());
         }
 
+        /// <summary>
+        /// Sanitizes a view name and makes it unique among the names given so far (appending 1, 2, ...), and records it.
+        /// </summary>
         public static string SanitizeViewName(Dictionary<string, bool> existingNames, string name)
         {
-            throw new NotImplementedException("J1");
+            var sanitized = SanitizeName(name);
+            var unique = sanitized;
+            for (var i = 1; existingNames.ContainsKey(unique); i++)
+            {
+                unique = sanitized + i.ToString(CultureInfo.InvariantCulture);
+            }
+            existingNames[unique] = true;
+            return unique;
         }
 
+        /// <summary>
+        /// Gives the name of an animation's view: the sanitized name with the view's id.
+        /// </summary>
         public static string SanitizeAnimationViewName(string name, int viewId)
         {
-            throw new NotImplementedException("J1");
+            return SanitizeName(name) + "_" + viewId.ToString(CultureInfo.InvariantCulture);
         }
     }
 
@@ -188,56 +219,80 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public static class ImageHelpers
     {
+        /// <summary>
+        /// Gets an image encoded in the given format.
+        /// </summary>
         public static byte[] GetBytes(Image image, ImageFormat format)
         {
-            throw new NotImplementedException("J8");
+            using (var stream = new MemoryStream())
+            {
+                image.Save(stream, format);
+                return stream.ToArray();
+            }
         }
 
         public static string BitmapToBase64(Image image, ImageFormat format)
         {
-            throw new NotImplementedException("J3");
+            using (var stream = new MemoryStream())
+            {
+                image.Save(stream, format);
+                return Convert.ToBase64String(stream.ToArray());
+            }
         }
     }
 
     /// <summary>
-    /// Several file names passed as one string.
+    /// Several file names passed as one string: the names joined by '|', which Windows file names cannot hold.
     /// </summary>
     public static class MultiFilenameHelpers
     {
+        private const char Separator = '|';
+
         public static bool IsMultiFileEncodedString(string text)
         {
-            throw new NotImplementedException("J8");
+            return text.IndexOf(Separator) >= 0;
         }
 
         public static List<string> DecodeMultipleFilenames(string text)
         {
-            throw new NotImplementedException("J8");
+            return text.Split(new[] { Separator }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
     }
 
     /// <summary>
-    /// Where the third-party libraries and their fonts are installed.
+    /// Where the third-party libraries and their fonts are installed: on this machine the PDF library lies
+    /// beside the application, its fonts are the system's and its CMaps poppler's (Debian's poppler-data), or the
+    /// font folder when poppler-data is not installed.
     /// </summary>
     public class DynamicThirdPartyPathUpdater
     {
+        private string fontPath;
+        private string fontCMapPath;
+        private string sdkPath;
+
+        /// <summary>
+        /// Finds the current install folders.
+        /// </summary>
         public void Update()
         {
-            throw new NotImplementedException("J8");
+            fontPath = "/usr/share/fonts";
+            fontCMapPath = Directory.Exists("/usr/share/poppler/cMap") ? "/usr/share/poppler/cMap" : fontPath;
+            sdkPath = AppDomain.CurrentDomain.BaseDirectory;
         }
 
         public string GetCompletePdfLibraryFontPath()
         {
-            throw new NotImplementedException("J8");
+            return fontPath;
         }
 
         public string GetCompletePdfLibraryFontCMapPath()
         {
-            throw new NotImplementedException("J8");
+            return fontCMapPath;
         }
 
         public string GetCompletePdfLibrarySdkPath()
         {
-            throw new NotImplementedException("J8");
+            return sdkPath;
         }
     }
 
@@ -246,14 +301,23 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public static class RelativePathHelper
     {
+        /// <summary>
+        /// Gets the full path; a relative path is taken from the current directory.
+        /// </summary>
         public static string GetAbsolutePath(string path, ref bool isRelativePath)
         {
-            throw new NotImplementedException("J13");
+            isRelativePath = !Path.IsPathRooted(path);
+            return Path.GetFullPath(path);
         }
 
+        /// <summary>
+        /// Gets the path relative to the current directory.
+        /// </summary>
         public static string GetRelativePath(string path)
         {
-            throw new NotImplementedException("J13");
+            var directory = new Uri(Path.GetFullPath(Environment.CurrentDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
+            var relative = directory.MakeRelativeUri(new Uri(Path.GetFullPath(path))).ToString();
+            return Uri.UnescapeDataString(relative).Replace('/', Path.DirectorySeparatorChar);
         }
     }
 
@@ -262,13 +326,23 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public class ScriptPreprocessor
     {
+        private readonly IDictionary<string, string> variables;
+
         public ScriptPreprocessor(IDictionary<string, string> variables)
         {
+            this.variables = variables;
         }
 
+        /// <summary>
+        /// Replaces each $(Name) of a variable by its value; null stays null.
+        /// </summary>
         public string Process(string text)
         {
-            throw new NotImplementedException("J13");
+            foreach (var variable in variables)
+            {
+                text = text?.Replace("$(" + variable.Key + ")", variable.Value);
+            }
+            return text;
         }
     }
 
@@ -277,9 +351,17 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public static class CsvLite
     {
+        /// <summary>
+        /// Gives a value as a CSV cell: quoted, with doubled quotes, when it holds a comma, a quote or a line break.
+        /// </summary>
         public static string Escape(string value)
         {
-            throw new NotImplementedException("J11");
+            if (value == null || value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0)
+            {
+                return value ?? "";
+            }
+
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
     }
 
@@ -288,9 +370,13 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public static class NameHelpers
     {
+        /// <summary>
+        /// Replaces the characters a file name may not hold (on any system) with '_'.
+        /// </summary>
         public static string MakeValidFileName(string name)
         {
-            throw new NotImplementedException("J3");
+            var invalid = Path.GetInvalidFileNameChars().Concat("<>:\"/\\|?*");
+            return new string(name.Select(c => invalid.Contains(c) || char.IsControl(c) ? '_' : c).ToArray());
         }
     }
 
@@ -315,9 +401,17 @@ namespace Selmevex.Core.Framework.Utility
     /// </summary>
     public class FileAttachments
     {
+        /// <summary>
+        /// Takes the files; when asked, a file that does not exist is refused.
+        /// </summary>
         public FileAttachments(IEnumerable<string> files, bool checkFileExists)
         {
-            throw new NotImplementedException("J14");
+            Files = files.ToList();
+            var missing = checkFileExists ? Files.FirstOrDefault(file => !File.Exists(file)) : null;
+            if (missing != null)
+            {
+                throw new FileNotFoundException($"The attached file '{missing}' does not exist.", missing);
+            }
         }
 
         public IEnumerable<string> Files { get; }
