@@ -22,14 +22,22 @@ namespace Selmevex.Pdf.Tests
             var output = Fill(LoadModel(2), out var warning,
                 Text("Title", 50, 20, "{{{Model.Name}}}"),
                 Text("Pages", 100, 20, "{{{PageNumber}}} / {{{PageCount}}}"),
-                Text("Parts", 150, 200, PartsTable));
+                Text("Parts", 150, 200, PartsTable),
+                Text("Views", 400, 200, "View|Image\r{{{View.Name}}}|{{{Image(120, 60)}}}"));
 
             Assert.Null(warning);
-            var words = PageWords(output).Single();
+            var words = PageWords(output).Single().TakeWhile(w => w != "View").ToArray();
             Assert.Contains("Gearbox", words);
             Assert.Contains("1 / 1", string.Join(" ", words));
             Assert.Equal(new[] { "Name", "Part", "Number", "Part", "1", "P-1", "Part", "2", "P-2" }, words.SkipWhile(w => w != "Name"));
             Assert.Empty(new PdfFormFieldExtractor().Extract(output));
+
+            using (var pdf = UglyToad.PdfPig.PdfDocument.Open(output))
+            {
+                var image = pdf.GetPage(1).GetImages().Single();
+                Assert.Equal(new[] { 120, 60 }, new[] { image.WidthInSamples, image.HeightInSamples });
+                Assert.Contains("Front", pdf.GetPage(1).GetWords().Select(w => w.Text));
+            }
         }
 
         [Fact]
@@ -151,14 +159,15 @@ namespace Selmevex.Pdf.Tests
         }
 
         /// <summary>
-        /// Loads a model "Gearbox" whose parts "Part i" have the "Part Number" "P-i".
+        /// Loads a model "Gearbox" with a view "Front" whose parts "Part i" have the "Part Number" "P-i".
         /// </summary>
         private static CadDocument LoadModel(int partCount)
         {
             var parts = Enumerable.Range(1, partCount).Select(i => $"<part name=\"Part {i}\"><attribute name=\"Part Number\" value=\"P-{i}\"/></part>");
             var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xml");
 
-            File.WriteAllText(path, "<model name=\"Gearbox\"><assembly name=\"Gearbox\">" + string.Concat(parts) + "</assembly></model>");
+            File.WriteAllText(path, "<model name=\"Gearbox\"><assembly name=\"Gearbox\">" + string.Concat(parts) +
+                "</assembly><view name=\"Front\" position=\"0,0,1\" target=\"0,0,0\" up=\"0,1,0\"/></model>");
             return CadDocument.Load(path);
         }
 

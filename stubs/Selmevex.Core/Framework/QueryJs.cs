@@ -267,7 +267,6 @@ namespace Selmevex.Core.Framework.Documents
         private readonly Func<IDynamicObject, int, int, int, int, int, RenderMode, bool?, Bitmap> generateImage;
         private readonly Func<IDynamicObject> getTopLevelObject;
         private readonly Func<IDynamicObject, IEnumerable<string>> getAttributeNames;
-        private readonly Func<ICadGdtAnnotation, Bitmap> generateAnnotationImage;
         private readonly Dictionary<IDynamicObject, JsValue> jsObjects = new Dictionary<IDynamicObject, JsValue>();
         private readonly List<string> undefinedSources = new List<string>();
         private Type[] allowedReturnTypes = { typeof(string) };
@@ -286,8 +285,7 @@ namespace Selmevex.Core.Framework.Documents
             this.generateImage = generateImage;
             this.getTopLevelObject = getTopLevelObject;
             this.getAttributeNames = getAttributeNames;
-            this.generateAnnotationImage = generateAnnotationImage;
-            engine.SetValue("Image", new Func<int, int, Bitmap>(GenerateImage));
+            engine.SetValue("Image", new Func<int, int, Bitmap>((width, height) => generateImage(ObjectContext as IDynamicObject, width, height, 255, 255, 255, RenderMode.Shaded, null)));
             engine.SetValue("Link", new Func<string, string, Hyperlink>((text, url) => new Hyperlink(text, new Uri(url))));
         }
 
@@ -400,16 +398,6 @@ namespace Selmevex.Core.Framework.Documents
             }
 
             return value;
-        }
-
-        private Bitmap GenerateImage(int width, int height)
-        {
-            if (ObjectContext is ICadGdtAnnotation annotation)
-            {
-                return generateAnnotationImage(annotation);
-            }
-
-            return generateImage(ObjectContext as IDynamicObject, width, height, 255, 255, 255, RenderMode.Shaded, null);
         }
 
         private JsValue Evaluate(QueryJsSegment segment)
@@ -600,9 +588,12 @@ namespace Selmevex.Core.Framework.Documents
             return dynamicObject.ObjectType.Attributes.Where(a => !dynamicObject.IsAttributeDeleted(a.Id)).Select(a => a.DisplayName);
         }
 
+        /// <summary>
+        /// Gets a function that makes an annotation's image, on white at the size annotation images have where none is asked.
+        /// </summary>
         public static Func<ICadGdtAnnotation, Bitmap> GetGenerateAnnotationImageFunction(GdtImageGenerator generator, ICadDocument cadDocument)
         {
-            return annotation => throw new NotImplementedException("J2");
+            return annotation => generator.GenerateImage(annotation, 256, 128, Color.White);
         }
 
         /// <summary>
