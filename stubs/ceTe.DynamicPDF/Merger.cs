@@ -215,6 +215,9 @@ namespace ceTe.DynamicPDF.Merger
 
 					using (var graphics = XGraphics.FromPdfPage(output.Pages[i], XGraphicsPdfPageOptions.Append))
 					{
+						// PDFsharp writes an appended content stream left empty as a broken flate stream: a saved and
+						// restored state keeps it valid when nothing else is drawn.
+						graphics.Restore(graphics.Save());
 						FieldOutput.FlattenOrRemove(output.Pages[i], graphics, fields);
 
 						foreach (var element in Pages[i].Elements.Elements)
