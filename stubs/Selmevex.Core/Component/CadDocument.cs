@@ -163,10 +163,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
 
         public IEnumerable<ICadComponentOccurrence> FindFacePartOccurrencesByCoreEntityId(CoreEntityId id)
         {
-            if (id.OccurrenceBreadcrumb != null && OccurrenceByBreadcrumb(id.OccurrenceBreadcrumb) is ICadComponentOccurrence occurrence)
-            {
-                return new[] { occurrence };
-            }
             return PartById(id.ParentId)?.Occurrences ?? Enumerable.Empty<ICadComponentOccurrence>();
         }
 
@@ -303,7 +299,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Documents
         private CadComponent ReadComponent(XElement element)
         {
             var name = (string)element.Attribute("name");
-            var component = components.FirstOrDefault(c => c.Name == name);
+            var component = components.FirstOrDefault(c => c.Name == name && (c is CadPart) == (element.Name == "part"));
             if (component != null)
             {
                 return component;

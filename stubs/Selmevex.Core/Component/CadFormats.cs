@@ -139,6 +139,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             }
             catch (Exception exception)
             {
+                cadDocument.ShelveTemporaryData(null);
                 return new CoreOutputArgs { ErrorMessage = $"Cannot read {fileName}: {exception.Message}" };
             }
         }

@@ -254,7 +254,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             projection.Elements.SetName("/Subtype", view.Projection == EViewProjectionMode.Orthographic ? "/O" : "/P");
             if (view.Projection == EViewProjectionMode.Perspective)
             {
-                projection.Elements.SetReal("/FOV", view.FieldOfView);
+                projection.Elements.SetReal("/FOV", view.FieldOfView * 180 / Math.PI);
             }
 
             var backgroundDictionary = new PdfDictionary(document);
@@ -327,11 +327,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         {
             var fields = document.Internals.Catalog.Elements.GetDictionary("/AcroForm")?.Elements.GetArray("/Fields");
             return fields?.Elements.Select(Resolve).OfType<PdfDictionary>().FirstOrDefault(field => field.Elements.GetString("/T") == ThreeDFieldName);
-        }
-
-        private static bool IsWidgetOf(PdfItem annotation, PdfDictionary field)
-        {
-            return annotation == field || (annotation is PdfDictionary widget && Resolve(widget.Elements["/Parent"]) == field);
         }
 
         private static void RemoveWhere(PdfArray array, Func<PdfItem, bool> predicate)

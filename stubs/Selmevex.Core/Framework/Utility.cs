@@ -233,11 +233,7 @@ namespace Selmevex.Core.Framework.Utility
 
         public static string BitmapToBase64(Image image, ImageFormat format)
         {
-            using (var stream = new MemoryStream())
-            {
-                image.Save(stream, format);
-                return Convert.ToBase64String(stream.ToArray());
-            }
+            return Convert.ToBase64String(GetBytes(image, format));
         }
     }
 
