@@ -35,8 +35,7 @@ namespace ceTe.DynamicPDF.Forms
 				if (field.Output == FormFieldOutput.Flatten)
 				{
 					var rect = widget.Elements.GetRectangle("/Rect");
-					var align = (FieldTree.Inherited(widget, "/Q") as PdfInteger)?.Value ?? 0;
-					DrawValue(graphics, field, new XRect(rect.X1, page.MediaBox.Y2 - rect.Y2, rect.Width, rect.Height), (Align)align);
+					DrawValue(graphics, field, new XRect(rect.X1, page.MediaBox.Y2 - rect.Y2, rect.Width, rect.Height), field.Align);
 				}
 
 				annotations.Elements.RemoveAt(i--);

@@ -81,6 +81,7 @@ namespace ceTe.DynamicPDF.Forms
 			: this(field.FullName)
 		{
 			Value = OriginalValue = field.Value;
+			Align = field.Align;
 			var operands = new List<double>();
 			string fontName = null;
 
@@ -174,6 +175,8 @@ namespace ceTe.DynamicPDF.Forms
 		public float FontSize { get; internal set; }
 
 		internal string OriginalValue { get; }
+
+		internal Align Align { get; }
 
 		private static RgbColor GetColor(PdfArray components)
 		{

@@ -220,10 +220,7 @@ namespace ceTe.DynamicPDF.Merger
 						graphics.Restore(graphics.Save());
 						FieldOutput.FlattenOrRemove(output.Pages[i], graphics, fields);
 
-						foreach (var element in Pages[i].Elements.Elements)
-						{
-							element.Draw(graphics, Pages[i]);
-						}
+						Pages[i].Elements.Draw(graphics, Pages[i]);
 					}
 				}
 
@@ -264,10 +261,7 @@ namespace ceTe.DynamicPDF.Merger
 		/// </summary>
 		public MergeOptions(bool importAllData)
 		{
-			ImportAllData = importAllData;
 		}
-
-		internal bool ImportAllData { get; }
 	}
 
 	/// <summary>
@@ -281,7 +275,6 @@ namespace ceTe.DynamicPDF.Merger
 		public ImportedPage(PdfPage page, int pageNumber)
 		{
 			PdfPage = page;
-			PageNumber = pageNumber;
 			Rotate = page.Rotate;
 			Dimensions = page.GetDimensions();
 		}
@@ -302,7 +295,5 @@ namespace ceTe.DynamicPDF.Merger
 		public bool ImportAllOtherData { get; set; }
 
 		internal PdfPage PdfPage { get; }
-
-		internal int PageNumber { get; }
 	}
 }

@@ -31,6 +31,14 @@ namespace ceTe.DynamicPDF.PageElements
 		}
 
 		internal IReadOnlyList<PageElement> Elements => elements;
+
+		internal override void Draw(XGraphics graphics, Page page)
+		{
+			foreach (var element in Elements)
+			{
+				element.Draw(graphics, page);
+			}
+		}
 	}
 
 	/// <summary>
@@ -50,14 +58,6 @@ namespace ceTe.DynamicPDF.PageElements
 		internal float Width { get; }
 
 		internal float Height { get; }
-
-		internal override void Draw(XGraphics graphics, Page page)
-		{
-			foreach (var element in Elements)
-			{
-				element.Draw(graphics, page);
-			}
-		}
 	}
 
 	/// <summary>

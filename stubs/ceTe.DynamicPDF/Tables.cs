@@ -24,7 +24,7 @@ namespace ceTe.DynamicPDF.PageElements
 			Y = y;
 			Width = width;
 			Height = height;
-			Rows = new Row2List(this);
+			Rows = new Row2List();
 			Columns = new Column2List();
 			CellDefault = new CellDefault();
 			Border = new TableBorder();
@@ -336,11 +336,9 @@ namespace ceTe.DynamicPDF.PageElements
 	public class Row2List
 	{
 		private readonly List<Row2> rows = new List<Row2>();
-		private readonly Table2 table;
 
-		internal Row2List(Table2 table)
+		internal Row2List()
 		{
-			this.table = table;
 		}
 
 		/// <summary>
@@ -353,7 +351,7 @@ namespace ceTe.DynamicPDF.PageElements
 		/// </summary>
 		public Row2 Add()
 		{
-			var row = new Row2(table);
+			var row = new Row2();
 			rows.Add(row);
 			return row;
 		}
@@ -371,9 +369,8 @@ namespace ceTe.DynamicPDF.PageElements
 	/// </summary>
 	public class Row2
 	{
-		internal Row2(Table2 table)
+		internal Row2()
 		{
-			Table = table;
 			Cells = new Cell2List(this);
 			CellDefault = new CellDefault();
 		}
@@ -392,8 +389,6 @@ namespace ceTe.DynamicPDF.PageElements
 		/// Gets or sets the minimum height of the row.
 		/// </summary>
 		public float Height { get; set; }
-
-		internal Table2 Table { get; }
 	}
 
 	/// <summary>

@@ -285,7 +285,7 @@ namespace Selmevex.Core.Framework.Documents
             this.generateImage = generateImage;
             this.getTopLevelObject = getTopLevelObject;
             this.getAttributeNames = getAttributeNames;
-            engine.SetValue("Image", new Func<int, int, Bitmap>((width, height) => generateImage(ObjectContext as IDynamicObject, width, height, 255, 255, 255, RenderMode.Shaded, null)));
+            engine.SetValue("Image", new Func<int, int, Bitmap>((width, height) => generateImage(ObjectContext as IDynamicObject ?? getTopLevelObject(), width, height, 255, 255, 255, RenderMode.Shaded, null)));
             engine.SetValue("Link", new Func<string, string, Hyperlink>((text, url) => new Hyperlink(text, new Uri(url))));
         }
 
@@ -922,9 +922,9 @@ namespace Selmevex.Core.Framework.Documents
                 {
                     border.Width = ParseNumber(part);
                 }
-                else if (part == "none" || part == "solid" || part == "dashed")
+                else if (Enum.TryParse<CssBorderLineStyle>(part, true, out var lineStyle))
                 {
-                    border.LineStyle = ParseKeyword<CssBorderLineStyle>(part, "none", "solid", "dashed");
+                    border.LineStyle = lineStyle;
                 }
                 else
                 {
