@@ -22,7 +22,7 @@ namespace Selmevex.Pdf.Tests
             var output = Fill(LoadModel(2), out var warning,
                 Text("Title", 50, 20, "{{{Model.Name}}}"),
                 Text("Pages", 100, 20, "{{{PageNumber}}} / {{{PageCount}}}"),
-                Text("Parts", 150, 200, PartsTable),
+                Text("Parts", 150, 200, PartsTable.Replace("\r", "\r\r")),
                 Text("Views", 400, 200, "View|Image\r{{{View.Name}}}|{{{Image(120, 60)}}}"));
 
             Assert.Null(warning);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Xml.Serialization;
 using Selmevex.Core.Component.Cad.Implementation.Formats;
 using Selmevex.Core.Framework.CommandSets;
@@ -52,6 +53,12 @@ namespace Selmevex.Pdf.Tests
             Assert.Equal(Color.FromArgb(255, 10, 20, 30).ToArgb(), read.ViewImageBackgroundColor.ToArgb());
             Assert.Equal(settings.AttachedFileNames, read.AttachedFileNames);
             Assert.Equal(settings.EmbeddedFileNames, read.EmbeddedFileNames);
+
+            var listSerializer = new XmlSerializer(typeof(PdfTemplateSettings[]));
+            var list = new StringWriter();
+            listSerializer.Serialize(list, new[] { settings, new PdfTemplateSettings { TemplateFile = "next.pdf" } });
+            var readList = (PdfTemplateSettings[])listSerializer.Deserialize(new StringReader(list.ToString()));
+            Assert.Equal(new[] { "template.pdf", "next.pdf" }, readList.Select(s => s.TemplateFile));
         }
 
         [Fact]

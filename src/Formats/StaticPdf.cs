@@ -1025,7 +1025,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 				for (var c = 0; c < columnCount; c++)
 				{
-					var data = tableInfo[r, c].Data;
+					var data = tableInfo[r, c]?.Data ?? "";
 
 					try
 					{
@@ -1053,7 +1053,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			{
 				// See how many distinct row types there are. The most generic one is either empty, AllModelDataObjects, AllModelTradesProperties, or Modelspace that 
 				// DISTINCT must be applied to
-				var rowInfoList = rowTypes.GetList(r);
+				var rowInfoList = rowTypes.GetList(r) ?? new List<RowInfo>();
 				var distinctObjectTypes = rowInfoList.Select(l => l.ObjectTypeId).Distinct().ToArray();
 				var customCollectionExpressions = rowInfoList.Select(l => l.CustomCollectionExpression).Where(e => e != null).ToArray();
 				var mostGenericObjectType = QueryJsHelpers.GetMostGenericObjectTypeId(distinctObjectTypes);
@@ -1178,9 +1178,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 				for (var c = 0; c < tableInfo.ColumnCount; c++)
 				{
-					var style = tableInfo[r, c].Style;
+					var style = tableInfo[r, c]?.Style;
 
-					if (style == null && tableInfo[r, c].DynamicStyle != null)
+					if (style == null && tableInfo[r, c]?.DynamicStyle != null)
 					{
 						try
 						{

@@ -116,7 +116,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             progressTracker.SetStatus("Writing " + fileName);
             var outputArgs = OnWriteDocument(fileName, modifiedCadDocument, preferences, exportActionId, progressTracker.CreateSubtracker(), out documentId);
 
-            capTool.DeleteTemporaryLightWeightViewCaps(modifiedCadDocument);
+            capTool.DeleteTemporaryLightWeightViewCaps(originalCadDocument);
             progressTracker.FinishedItem();
 
             return outputArgs;

@@ -28,6 +28,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         public PdfExportPreferences()
         {
             ChangeIncludeGdtAssociationBrowsableState(IncludeGdtToFaceAssociation);
+            ChangeBrowsableState("NudgeClipPlaneMethod", NudgeClipPlane);
+            ChangeBrowsableState("NudgeClipPlaneOffset", NudgeClipPlane && NudgeClipPlaneMethod == NudgeClipPlaneMethodType.ByOffset);
         }
 
         [Editor(typeof(PdfTemplateSettingsEditor), typeof(UITypeEditor))]

@@ -183,7 +183,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 EmbeddedFileNames = ParseFiles(reader.GetAttribute("EmbeddedFiles"));
 
                 reader.MoveToElement();
+                reader.Skip();
             }
+
+            reader.ReadEndElement();
         }
 
         /// <summary>
