@@ -5,6 +5,7 @@ using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using Selmevex.Core.Component.Cad.Implementation.Documents;
 using Selmevex.Core.Component.Cad.Implementation.Formats;
+using Selmevex.Core.Framework.Utility;
 using Xunit;
 
 namespace Selmevex.Pdf.Tests
@@ -19,7 +20,12 @@ namespace Selmevex.Pdf.Tests
         [Fact]
         public void FillsSimpleFieldsAndATableWithOneRowPerPart()
         {
-            var output = Fill(LoadModel(2), out var warning,
+            var cover = new PdfSharp.Pdf.PdfDocument();
+            cover.AddPage();
+            cover.AddPage();
+            var coverFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".PDF");
+            cover.Save(coverFile);
+            var output = Fill(LoadModel(2), out var warning, new[] { coverFile, ReservedWords.Pdf3DAndTemplateContentFile },
                 Text("Title", 50, 20, "{{{Model.Name}}}"),
                 Text("Pages", 100, 20, "{{{PageNumber}}} / {{{PageCount}}}"),
                 Text("Parts", 150, 200, PartsTable.Replace("\r", "\r\r")),
@@ -28,7 +34,7 @@ namespace Selmevex.Pdf.Tests
             Assert.Null(warning);
             var words = PageWords(output).Single().TakeWhile(w => w != "View").ToArray();
             Assert.Contains("Gearbox", words);
-            Assert.Contains("1 / 1", string.Join(" ", words));
+            Assert.Contains("3 / 3", string.Join(" ", words));
             Assert.Equal(new[] { "Name", "Part", "Number", "Part", "1", "P-1", "Part", "2", "P-2" }, words.SkipWhile(w => w != "Name"));
             Assert.Empty(new PdfFormFieldExtractor().Extract(output));
 
@@ -68,7 +74,7 @@ namespace Selmevex.Pdf.Tests
         public void CustomItemsGiveRowsWithStyledCellsAndLinks()
         {
             var output = Fill(LoadModel(1), out _, Text("Links", 100, 200,
-                "Site|Link\r{{{Item.name}}} STYLE=\"font-weight: bold\"|{{{Link(Item.name, Item.url)}}} " +
+                "Site|Link\r{{{Item.name}}} STYLE=\"font-weight: bold; font-style: italic\"|{{{Link(Item.name, Item.url)}}} " +
                 "ITEMS=\"{{{[{name: 'Docs', url: 'https://example.com/docs'}, {name: 'Home', url: 'https://example.com/'}]}}}\""));
 
             using (var pdf = UglyToad.PdfPig.PdfDocument.Open(output))
@@ -77,7 +83,7 @@ namespace Selmevex.Pdf.Tests
                 var docs = page.GetWords().Where(w => w.Text == "Docs").OrderBy(w => w.BoundingBox.Left).ToArray();
 
                 Assert.Equal(2, docs.Length);
-                Assert.Contains("Bold", docs[0].Letters[0].FontName);
+                Assert.Contains("BoldItalic", docs[0].Letters[0].FontName);
                 Assert.DoesNotContain("Bold", docs[1].Letters[0].FontName);
                 Assert.Equal(new[] { "https://example.com/docs", "https://example.com/" }, page.GetHyperlinks().Select(l => l.Uri));
                 var link = page.GetHyperlinks()[0].Bounds;
@@ -109,7 +115,12 @@ namespace Selmevex.Pdf.Tests
 
         private static string Fill(CadDocument model, out string warning, params (string Name, string Type, double Top, double Height, string Value)[] fields)
         {
-            var preferences = new PdfExportPreferences { TemplateSettings = new PdfTemplateSettings() };
+            return Fill(model, out warning, new PdfTemplateSettings().EmbeddedFileNames, fields);
+        }
+
+        private static string Fill(CadDocument model, out string warning, string[] embeddedFiles, params (string Name, string Type, double Top, double Height, string Value)[] fields)
+        {
+            var preferences = new PdfExportPreferences { TemplateSettings = new PdfTemplateSettings { EmbeddedFileNames = embeddedFiles } };
 
             return StaticPdf.ProcessStaticFields(model, WriteTemplate(fields), out warning, preferences, Path.Combine(Path.GetTempPath(), "filled.pdf"));
         }

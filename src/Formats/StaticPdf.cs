@@ -288,7 +288,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 					{
 						int numberOfPages;
 
-						if (Path.GetExtension(filename) == ".pdf")
+						if (string.Equals(Path.GetExtension(filename), ".pdf", StringComparison.OrdinalIgnoreCase))
 						{
 							var document = CreatePdfDocument(filename);
 							numberOfPages = document.Pages.Count;
@@ -727,6 +727,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 							break;
 					}
 				}
+
+				font = cell.Font ?? font;
 
 				if (currentStyle.FontWeight != null)
 				{
