@@ -11,7 +11,7 @@ using Xunit;
 namespace Selmevex.Pdf.Tests
 {
     /// <summary>
-    /// J8: 2D PDF import; behind the licence check, the first-page thumbnail and the page count.
+    /// 2D PDF import: behind the licence check, the first-page thumbnail and the page count.
     /// </summary>
     public class DocToImageTests
     {

@@ -43,7 +43,7 @@ namespace Selmevex.Pdf.Tests
     }
 
     /// <summary>
-    /// J5: PRC export writes the model file that loads back to the same model.
+    /// PRC export writes the model file that loads back to the same model.
     /// </summary>
     public class DocumentModelTests
     {

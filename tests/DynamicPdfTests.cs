@@ -13,7 +13,7 @@ using PdfDocument = ceTe.DynamicPDF.Merger.PdfDocument;
 namespace Selmevex.Pdf.Tests
 {
     /// <summary>
-    /// J11 (form field values as CSV), J12 (text and field count) and the merge round trip that J2 fills templates with.
+    /// Form field values as CSV, text and field count, and the merge round trip that template filling uses.
     /// </summary>
     public class DynamicPdfTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace Selmevex.Pdf.Tests
 {
     /// <summary>
-    /// J15: export preferences, their defaults and the options shown or hidden by others.
+    /// Export preferences, their defaults and the options shown or hidden by others.
     /// </summary>
     public class PdfExportPreferencesTests
     {

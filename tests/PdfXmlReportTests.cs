@@ -8,7 +8,7 @@ using Xunit;
 namespace Selmevex.Pdf.Tests
 {
     /// <summary>
-    /// J3: the attribute/structure XML report, and the rules of the product writer under it.
+    /// The attribute/structure XML report, and the rules of the product writer under it.
     /// </summary>
     public class PdfXmlReportTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace Selmevex.Pdf.Tests
 {
     /// <summary>
-    /// J7: PRC named options.
+    /// PRC named options.
     /// </summary>
     public class PrcNamedOptionsTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 namespace Selmevex.Pdf.Tests
 {
     /// <summary>
-    /// J2: <see cref="StaticPdf.ProcessStaticFields"/> fills a template's {{{...}}} fields and tables with the model's data.
+    /// <see cref="StaticPdf.ProcessStaticFields"/> fills a template's {{{...}}} fields and tables with the model's data.
     /// </summary>
     public class StaticPdfTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace Selmevex.Pdf.Tests
 {
     /// <summary>
-    /// J2: the rules by which <see cref="TableTemplateParser"/> reads a template field's text as a table.
+    /// The rules by which <see cref="TableTemplateParser"/> reads a template field's text as a table.
     /// </summary>
     public class TableTemplateParserTests
     {

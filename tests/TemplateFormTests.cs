@@ -11,7 +11,7 @@ using Xunit;
 namespace Selmevex.Pdf.Tests
 {
     /// <summary>
-    /// J13: the template settings editor shows the real dialog; a timer fills it once it is shown and closes it.
+    /// The template settings editor shows the real dialog; a timer fills it once it is shown and closes it.
     /// </summary>
     public class TemplateFormTests
     {

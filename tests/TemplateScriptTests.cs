@@ -17,7 +17,7 @@ using Xunit;
 namespace Selmevex.Pdf.Tests
 {
     /// <summary>
-    /// J1, J2: the template's data script with the product JSON, colours from the template script, the 3D JavaScript.
+    /// The template's data script with the product JSON, colours from the template script, the 3D JavaScript.
     /// </summary>
     public class TemplateScriptTests
     {

@@ -15,7 +15,7 @@ using Xunit;
 namespace Selmevex.Pdf.Tests
 {
     /// <summary>
-    /// J14: template settings as XML, and the recipe visit of the export preferences.
+    /// Template settings as XML, and the recipe visit of the export preferences.
     /// </summary>
     public class TemplateSettingsTests
     {
