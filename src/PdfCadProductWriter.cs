@@ -813,13 +813,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				if (frame.ColorData.Count > 0)
 				{
 					formatter.StartList("color");
-					foreach (var placementData in frame.ColorData)
+					foreach (var colorData in frame.ColorData)
 					{
 						formatter.StartObject("c");
 						formatter.AddObjectProperty(
 							"id",
-							placementData.Key.Id,
-							placementData.Key.Id.ToString(CultureInfo.InvariantCulture));
+							colorData.Key.Id,
+							colorData.Key.Id.ToString(CultureInfo.InvariantCulture));
 
 						formatter.StartObject("color");
 
@@ -828,16 +828,16 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 							"rgb",
 							new double[]
 							{
-								placementData.Value.R,
-								placementData.Value.G,
-								placementData.Value.B,
-								placementData.Value.A
+								colorData.Value.R,
+								colorData.Value.G,
+								colorData.Value.B,
+								colorData.Value.A
 							});
 
-						var hex = $"#{(int)(placementData.Value.R * 255):X2}" +
-							$"{(int)(placementData.Value.G * 255):X2}" +
-							$"{(int)(placementData.Value.B * 255):X2}" +
-							$"{(int)(placementData.Value.A * 255):X2}";
+						var hex = $"#{(int)(colorData.Value.R * 255):X2}" +
+							$"{(int)(colorData.Value.G * 255):X2}" +
+							$"{(int)(colorData.Value.B * 255):X2}" +
+							$"{(int)(colorData.Value.A * 255):X2}";
 						formatter.AddObjectProperty(
 							"hex",
 							hex,
@@ -1423,9 +1423,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			foreach (KeyValuePair<ICadEntity, Color4f> p in color)
 			{
 				formatter.StartObject("c");
-				var entityColor = p.Key;
+				var entity = p.Key;
 				formatter.AddObjectProperty(
-					"id", entityColor.Id, entityColor.Id.ToString(CultureInfo.InvariantCulture));
+					"id", entity.Id, entity.Id.ToString(CultureInfo.InvariantCulture));
 
 				formatter.StartObject("color");
 				formatter.StartList("rgb");
@@ -1451,11 +1451,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				foreach (KeyValuePair<ICadEntity, float> p in opacity)
 				{
 					formatter.StartObject("c");
-					var entityOpacity = p.Key;
+					var entity = p.Key;
 					formatter.AddObjectProperty(
 						"id",
-						entityOpacity.Id,
-						entityOpacity.Id.ToString(CultureInfo.InvariantCulture));
+						entity.Id,
+						entity.Id.ToString(CultureInfo.InvariantCulture));
 
 					formatter.StartObject("color");
 					formatter.StartList("rgb");
@@ -1653,11 +1653,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 		private void FormatComponent(IGenericFormatter formatter, ICadEntity entity)
 		{
-			var cw = (ICadDagComponent)entity;
+			var component = (ICadDagComponent)entity;
 			FormatCommonEntityProperties(formatter, entity);
-			if (!cw.IsAttributeDeleted(StandardAttributeIds.UseCount))
+			if (!component.IsAttributeDeleted(StandardAttributeIds.UseCount))
 			{
-				var useCount = cw.PostDeleteUseCount;
+				var useCount = component.PostDeleteUseCount;
 				formatter.AddObjectProperty("useCount", useCount, useCount.ToString(CultureInfo.InvariantCulture));
 			}
 
@@ -1666,16 +1666,16 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 		private void FormatPartBody(IGenericFormatter formatter, ICadEntity entity)
 		{
-			if (entity is not ICadBody meshes)
+			if (entity is not ICadBody body)
 			{
 				Debug.Assert(false);
 				return;
 			}
 
 			FormatCommonEntityProperties(formatter, entity);
-			var bBox = meshes.GetMesh().GetBBox();
+			var bBox = body.GetMesh().GetBBox();
 			formatter.AddObjectProperty(
-				"meshId", meshes.Id, meshes.Id.ToString(CultureInfo.InvariantCulture));
+				"meshId", body.Id, body.Id.ToString(CultureInfo.InvariantCulture));
 			AddBoundingBox(formatter, bBox);
 
 			AddEntityAttributes(formatter, entity);
@@ -1726,16 +1726,16 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 		{
 			formatter.StartList("FaceAssociations");
 
-			foreach (var partFacesKve in partToFaceIds)
+			foreach (var partFacesKvp in partToFaceIds)
 			{
 				formatter.StartObject("assoc");
 				formatter.AddObjectProperty(
 					"partId",
-					partFacesKve.Key,
-					partFacesKve.Key.ToString(CultureInfo.InvariantCulture));
+					partFacesKvp.Key,
+					partFacesKvp.Key.ToString(CultureInfo.InvariantCulture));
 				formatter.StartList("faceIds");
 
-				foreach (int face in partFacesKve.Value)
+				foreach (int face in partFacesKvp.Value)
 				{
 					formatter.AddBareListItem(face, face.ToString(CultureInfo.InvariantCulture));
 				}
@@ -1834,13 +1834,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 		private class EdgeCurveAssociationData
 		{
-			public EdgeCurveAssociationData(int edgeCureveId, int partOccurrenceId)
+			public EdgeCurveAssociationData(int edgeCurveId, int partOccurrenceId)
 			{
-				EdgeCureveId = edgeCureveId;
+				EdgeCurveId = edgeCurveId;
 				PartOccurrenceId = partOccurrenceId;
 			}
 
-			public int EdgeCureveId { get; }
+			public int EdgeCurveId { get; }
 
 			public int PartOccurrenceId { get; }
 		}
@@ -1855,8 +1855,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				formatter.StartObject("assoc");
 				formatter.AddObjectProperty(
 					"edgeId",
-					edgeCurveAssociationData.EdgeCureveId,
-					edgeCurveAssociationData.EdgeCureveId.ToString(CultureInfo.InvariantCulture));
+					edgeCurveAssociationData.EdgeCurveId,
+					edgeCurveAssociationData.EdgeCurveId.ToString(CultureInfo.InvariantCulture));
 				formatter.AddObjectProperty(
 					"partOccurrenceId",
 					edgeCurveAssociationData.PartOccurrenceId,
