@@ -328,9 +328,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				}
 			}
 
-			var pageNumber = GetOutputPageNumber(pageOverflowInfo, textField, fieldNameToPageNumberMap);
+			var pageNumbers = GetOutputPageNumber(pageOverflowInfo, textField, fieldNameToPageNumberMap);
 
-			var originalPage = templateMergeDoc.Pages[pageNumber.Output - 1];
+			var originalPage = templateMergeDoc.Pages[pageNumbers.Output - 1];
 			var pageRotated = originalPage.Rotate == 90;
 			var x = textField.GetX(originalPage);
 			var y = textField.GetY(originalPage);
@@ -341,10 +341,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			{
 				// textField.GetX and .GetY are showing coordinates not in the rotated coordinate system
 				y += height;
-				var heightTemp = height;
+				var fieldHeight = height;
 
 				height = width;
-				width = heightTemp;
+				width = fieldHeight;
 			}
 
 			var table = new Table2(x, y, width, height)
@@ -387,7 +387,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 			if (table.Rows.Count > 0)
 			{
-				AddTableToPageAndHandleOverflow(templateMergeDoc, originalPage, table, pageOverflowInfo, pageNumber, pdfTemplateFile, textField, currentStyle);
+				AddTableToPageAndHandleOverflow(templateMergeDoc, originalPage, table, pageOverflowInfo, pageNumbers, pdfTemplateFile, textField, currentStyle);
 			}
 		}
 

@@ -106,34 +106,34 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 }
 
                 // Check whether this row is a header row.
-                var headerCellData = cellContents.Select(ParseCellData).ToArray();
-                var headerRow = headerCellData.All(d => d.Data.StartsWith(@"{{{") && d.Data.EndsWith(@"}}}")) == false;
+                var rowCellData = cellContents.Select(ParseCellData).ToArray();
+                var headerRow = rowCellData.All(d => d.Data.StartsWith(@"{{{") && d.Data.EndsWith(@"}}}")) == false;
                 if (headerRow)
                 {
                     // If there's been no data rows specified and we're still defining headers,
                     // then this'll be an additional header record to the latest.
                     if (info.RowCount == 0 && row.Contains("{{{") == false && row.Contains("}}}") == false)
                     {
-                        if (headerCellData.Length < 1)
+                        if (rowCellData.Length < 1)
                             return new TableTemplateInfo(false); // Well formed, but worthless input.  Probably is a verbose page empty definition.
 
-                        info.AddColumnHeaders(headerCellData);
+                        info.AddColumnHeaders(rowCellData);
                         continue;
                     }
 
                     // A header row after the data rows have started means this isn't a table.
-                    if (headerCellData.Any(c => c.DynamicStyle != null))
+                    if (rowCellData.Any(c => c.DynamicStyle != null))
                         throw new CssParserException("Dynamic styles are not allowed in column headers.");
                     
                     return new TableTemplateInfo(false);
                 }
 
-                if (headerCellData.Length < 2)
+                if (rowCellData.Length < 2)
                 {
                     // Is there a processing directive left behind on just a single cell?  If so, then that means this
                     // isn't a dudded-up CSV header or data row but probably a verbose page empty definition if
                     // nothing in the table is styled.
-                    var remainingCellContentsAreUnstyled = headerCellData.All(c => c.Style == null);
+                    var remainingCellContentsAreUnstyled = rowCellData.All(c => c.Style == null);
                     if (remainingCellContentsAreUnstyled)
                     {
                         var columnHeadersAreUnstyled = !info.HasColumnHeaders || info.AllColumnHeaders.All(h => h.Style == null);
@@ -146,10 +146,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     }
                 }
 
-                if (info.ColumnCount > 0 && headerCellData.Length != info.ColumnCount)
-                    throw new Exception($"The table has {info.ColumnCount} columns but row {i + 1} has {headerCellData.Length} cells. Please make sure all rows have the same number of cells.");
+                if (info.ColumnCount > 0 && rowCellData.Length != info.ColumnCount)
+                    throw new Exception($"The table has {info.ColumnCount} columns but row {i + 1} has {rowCellData.Length} cells. Please make sure all rows have the same number of cells.");
 
-                info.AddRow(headerCellData);
+                info.AddRow(rowCellData);
             }
 
             return info;
@@ -244,7 +244,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 remainingContents = remainingContents.Trim();
             }
 
-            var data = new TableTemplateCellData
+            return new TableTemplateCellData
             {
                 Data = remainingContents,
                 Style = styles,
@@ -253,8 +253,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 CustomItemsCollectionExpressionSource = customCollectionSourceText,
                 CustomItemsCollectionExpression = customCollectionExpression,
             };
-
-            return data;
         }
     }
 
