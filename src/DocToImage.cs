@@ -43,11 +43,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			return cropBox;
 		}
 
-		private List<string> GetFontDirectories(string fd)
+		private List<string> GetFontDirectories(string fontList)
 		{
 			var fontDirectories = new List<string>();
 
-			var arr = fd.Split(';');
+			var arr = fontList.Split(';');
 			foreach (var a in arr)
 			{
 				fontDirectories.Add(a);
@@ -178,7 +178,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			wasRepaired = (originalFileSize != finalSize);
 		}
 
-		public System.Drawing.Bitmap DoIt(string fontList, string documentPath, out int truePageCount)
+		public System.Drawing.Bitmap GetFirstPageImage(string fontList, string documentPath, out int truePageCount)
 		{
 			var fontDirectories = GetFontDirectories(fontList);
 			if(!DoFontDirectoriesExist(fontDirectories))
@@ -218,12 +218,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 				var height = (int)Math.Floor(scale * rHeight);
 
-				var scx = scale;
-				var scy = scale;
 				var smoothImageFlags = Datalogics.PDFL.SmoothFlags.Text | Datalogics.PDFL.SmoothFlags.Line | Datalogics.PDFL.SmoothFlags.Image;
 				var drawFlags = Datalogics.PDFL.DrawFlags.Printed | Datalogics.PDFL.DrawFlags.UseSpotColors | Datalogics.PDFL.DrawFlags.UseAlternateColors;
 
-				var thumbParams = new Datalogics.PDFL.PageImageParams(Datalogics.PDFL.ColorSpace.DeviceRGB, smoothImageFlags, width, height, scx, scy, drawFlags);
+				var thumbParams = new Datalogics.PDFL.PageImageParams(Datalogics.PDFL.ColorSpace.DeviceRGB, smoothImageFlags, width, height, scale, scale, drawFlags);
 
 
 				var image = page.GetImage(convertedRectangle, thumbParams);

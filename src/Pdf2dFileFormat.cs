@@ -73,12 +73,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                                       int importIndex,
                                       ProgressTracker progressTracker)
         {
-            var importExportreport = new ImportExportReport
+            var importExportReport = new ImportExportReport
             {
                 ActionId = importActionId
             };
 
-            cadDocument.AddImportExportReport(importExportreport);
+            cadDocument.AddImportExportReport(importExportReport);
 
             sourcePdfFile = System.IO.Path.GetFullPath(sourcePdfFile);
 
@@ -125,13 +125,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
             try
             {
-                bitmap = (new DocToImage()).DoIt(fontList, sourcePdfFile, out truePageCount);
+                bitmap = (new DocToImage()).GetFirstPageImage(fontList, sourcePdfFile, out truePageCount);
             }
             catch(Exception e)
             {
                 var message = "Using generic image because image extraction process has failed: " + e.Message;
                 LoggingDocument.LogInfo(message);
-                importExportreport.AddLogLine(message);
+                importExportReport.AddLogLine(message);
                 bitmap = Resources.PdfIcon;
             }
             finally

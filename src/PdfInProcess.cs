@@ -127,15 +127,15 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             return outputArgs;
         }
 
-        static string ReadTemplateScriptContents(string templateFile, out int xfaIndex, out bool isXfaTemplate)
+        static string ReadTemplateScriptContents(string templateFile, out int scriptIndex, out bool isXfaTemplate)
         {
-            return CPdfLibrary.SearchTemplateForScriptWithToken(templateFile, MagicStartToken, out xfaIndex, out isXfaTemplate);
+            return CPdfLibrary.SearchTemplateForScriptWithToken(templateFile, MagicStartToken, out scriptIndex, out isXfaTemplate);
         }
 
         public static void OverridePreferencesFromPdfTemplateScript(ref PdfExportPreferences preferences)
         {
-            var templateContents = ReadTemplateScriptContents(preferences.TemplateSettings.TemplateFile, out var xfaIndex, out var isXfaTemplate);
-            if (xfaIndex == -1)
+            var templateContents = ReadTemplateScriptContents(preferences.TemplateSettings.TemplateFile, out var scriptIndex, out var isXfaTemplate);
+            if (scriptIndex == -1)
             {
                 return;
             }
@@ -175,8 +175,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 return null;
             }
 
-            var templateContents = ReadTemplateScriptContents(preferences.TemplateSettings.TemplateFile, out var xfaIndex, out var isXfaTemplate);
-            acroData.SelmevexCoreDataJavascriptIndex = xfaIndex;
+            var templateContents = ReadTemplateScriptContents(preferences.TemplateSettings.TemplateFile, out var scriptIndex, out var isXfaTemplate);
+            acroData.SelmevexCoreDataJavascriptIndex = scriptIndex;
             acroData.TemplateType = isXfaTemplate ? ETemplateTypes.Form : ETemplateTypes.AcroForm;
             if (acroData.SelmevexCoreDataJavascriptIndex == -1)
             {
@@ -658,9 +658,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             return "[" + ids + "]";
         }
 
-        static Color4f GetColor(Primitives Primitives)
+        static Color4f GetColor(Primitives primitives)
         {
-            foreach (PrimitiveGroup group in Primitives.PrimitiveGroups)
+            foreach (PrimitiveGroup group in primitives.PrimitiveGroups)
             {
                 return group.Color;
             }
@@ -704,9 +704,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         {
             writer.WriteLine("var animSeq = new AnimationSequence( '" + CoreFileUtility.SanitizeName(sequence.Name) + "', '" + sequence.Id.ToString() + "');");
             IEvaluatedAnimationFrame prevStep = null;
-            for (int hhh = 0; hhh < sequence.FrameCount; hhh++)
+            for (int frameIndex = 0; frameIndex < sequence.FrameCount; frameIndex++)
             {
-                IEvaluatedAnimationFrame animStep = sequence[hhh];
+                IEvaluatedAnimationFrame animStep = sequence[frameIndex];
                 if (animStep.OriginalView == null)
                 {
                     continue;
@@ -741,10 +741,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                         continue;
                     }
 
-                    foreach (string nameit in occurrence2GuidNameMovers[placement.Occurrence])
+                    foreach (string guidName in occurrence2GuidNameMovers[placement.Occurrence])
                     {
                         writer.Write("var pn = gnbn(\"");
-                        writer.Write(EscapeJsString(nameit));
+                        writer.Write(EscapeJsString(guidName));
                         writer.WriteLine("\");");
                         writer.WriteLine("if (pn) pd.push(new OFMD(pn, " + MatrixArray(placement) + "));");
                     }
@@ -767,9 +767,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                             continue;
                         }
 
-                        foreach (string nameit in occurrence2GuidNameHiders[entity])
+                        foreach (string guidName in occurrence2GuidNameHiders[entity])
                         {
-                            writer.WriteLine("var hn = gnbn(\"" + EscapeJsString(nameit) + "\");");
+                            writer.WriteLine("var hn = gnbn(\"" + EscapeJsString(guidName) + "\");");
                             writer.WriteLine("if (hn) o2h.push(hn);");
                         }
                     }
@@ -780,9 +780,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     {
                         if (entity != null)
                         {
-                            foreach (string nameit in occurrence2GuidNameHiders[entity])
+                            foreach (string guidName in occurrence2GuidNameHiders[entity])
                             {
-                                writer.WriteLine("var sn = gnbn(\"" + EscapeJsString(nameit) + "\");");
+                                writer.WriteLine("var sn = gnbn(\"" + EscapeJsString(guidName) + "\");");
                                 writer.WriteLine("if (sn) o2s.push(sn);");
                             }
                         }
@@ -870,7 +870,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         }
 
         private static Dictionary<ICadEntity, List<string>> GetUniqueNamesForMovers(ICadDocument inCadDoc,
-                                                                                    PrcGuidNameMap guidNameList)
+                                                                                    PrcGuidNameMap guidNameMap)
         {
             var occurrencesInAnimations = new List<ICadEntity>();
             foreach (IEvaluatedAnimationSequence sequence in inCadDoc.GetProduct().Animations)
@@ -883,7 +883,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 }
             }
 
-            var occurrence2GuidName = LookupUniqueGuidNamesForPdf(inCadDoc, occurrencesInAnimations, guidNameList);
+            var occurrence2GuidName = LookupUniqueGuidNamesForPdf(inCadDoc, occurrencesInAnimations, guidNameMap);
 
             var occurrence2NameMap = new Dictionary<ICadEntity, List<string>>();
             for (int i = 0; i < occurrencesInAnimations.Count; i++)
@@ -917,12 +917,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             return occurrence2NameMap;
         }
 
-        static List<List<string>> LookupUniqueGuidNamesForPdf(ICadDocument inCadDoc, List<ICadEntity> occurrencesInAnimations, PrcGuidNameMap guidNameList)
+        static List<List<string>> LookupUniqueGuidNamesForPdf(ICadDocument inCadDoc, List<ICadEntity> occurrencesInAnimations, PrcGuidNameMap guidNameMap)
         {
             List<List<string>> guidNames = new List<List<string>>();
             foreach (ICadEntity occ in occurrencesInAnimations)
             {
-                guidNames.Add(guidNameList.LookupEntityGuidName(occ, GuidLookupType.Normal));
+                guidNames.Add(guidNameMap.LookupEntityGuidName(occ, GuidLookupType.Normal));
             }
             return guidNames;
         }

@@ -42,7 +42,7 @@ namespace Selmevex.Pdf.Tests
             fonts.Update();
             var repairFiles = Directory.GetFiles(Path.GetTempPath(), "*Repaired*").Length;
 
-            using (var bitmap = new DocToImage().DoIt(fonts.GetCompletePdfLibraryFontPath() + ";" + fonts.GetCompletePdfLibraryFontCMapPath(), path, out var pageCount))
+            using (var bitmap = new DocToImage().GetFirstPageImage(fonts.GetCompletePdfLibraryFontPath() + ";" + fonts.GetCompletePdfLibraryFontCMapPath(), path, out var pageCount))
             {
                 Assert.Equal(2, pageCount);
                 Assert.Equal(new Size(1024, 512), bitmap.Size);
@@ -56,7 +56,7 @@ namespace Selmevex.Pdf.Tests
         [Fact]
         public void MissingFontFolderIsAnError()
         {
-            var error = Assert.Throws<Exception>(() => new DocToImage().DoIt(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), "a.pdf", out _));
+            var error = Assert.Throws<Exception>(() => new DocToImage().GetFirstPageImage(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), "a.pdf", out _));
 
             Assert.Equal("Font directories do not exist for pdf page image extraction.", error.Message);
         }
