@@ -122,17 +122,16 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             return outputArgs;
         }
 
-        protected override IOutputArgs OnWriteDocument(string filename, ICadDocument originalCadDocument, ICoreApplicationSettings exportPreferences, int exportActionId, ProgressTracker progressTracker, out string documentId)
+        protected override IOutputArgs OnWriteDocument(string filename, ICadDocument cadDocument, ICoreApplicationSettings exportPreferences, int exportActionId, ProgressTracker progressTracker, out string documentId)
         {
             documentId = null;
-            ICadDocument modifiedCadDocument = originalCadDocument;
             IOutputArgs outputArgs;
 
             if(filename.EndsWith(".pdf", StringComparison.CurrentCultureIgnoreCase))
             {
                 try
                 {
-                    outputArgs = WritePdfDocument(filename, modifiedCadDocument, exportPreferences, progressTracker, exportActionId);
+                    outputArgs = WritePdfDocument(filename, cadDocument, exportPreferences, progressTracker, exportActionId);
                 }
                 catch(Exception ex)
                 {
@@ -146,13 +145,12 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             return outputArgs;
         }
 
-        private IOutputArgs WritePdfDocument(string pdfFilename, ICadDocument originalCadDocument, ICoreApplicationSettings exportPreferences, ProgressTracker progressTracker, int exportActionId)
+        private IOutputArgs WritePdfDocument(string pdfFilename, ICadDocument cadDocument, ICoreApplicationSettings exportPreferences, ProgressTracker progressTracker, int exportActionId)
         {
             progressTracker.Init(2);
             progressTracker.SetStatus("Exporting PDF '" + pdfFilename + "'");
 
             IOutputArgs outputArgs = new CoreOutputArgs { Success = true };
-            ICadDocument cadDocument = originalCadDocument;
             PdfExportPreferences exportOptions = (PdfExportPreferences)exportPreferences;
 
             string javascriptFilename = "";
@@ -179,7 +177,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                     if (!File.Exists(templateFilename))
                         return new CoreOutputArgs { ErrorMessage = "Cannot find template file: " + templateFilename };
 
-                    processedTemplateFileName = StaticPdf.ProcessStaticFields(cadDocument, templateFilename, out trackingId, (PdfExportPreferences)exportPreferences, pdfFilename);
+                    processedTemplateFileName = StaticPdf.ProcessStaticFields(cadDocument, templateFilename, out trackingId, exportOptions, pdfFilename);
                     if (processedTemplateFileName != null)
                     {
                         templateFilename = processedTemplateFileName;
@@ -469,9 +467,9 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         public XmlDocument GetXfaDatasets(string pdfFilename)
         {
             byte[] datasetXmlBytes = GetBytesFromXfaDatasets(pdfFilename);
-            var theReturn = new XmlDocument();
-            theReturn.LoadXml(UTF8Encoding.UTF8.GetString(datasetXmlBytes));
-            return theReturn;
+            var datasetDocument = new XmlDocument();
+            datasetDocument.LoadXml(UTF8Encoding.UTF8.GetString(datasetXmlBytes));
+            return datasetDocument;
         }
 
 

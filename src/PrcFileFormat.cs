@@ -53,7 +53,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
         protected override IOutputArgs OnWriteDocument
             (
-            string inFileName,
+            string fileName,
             ICadDocument cadDocument,
             ICoreApplicationSettings exportPreferences,
             int exportActionId,
@@ -79,7 +79,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
                 outputArgs = exportTool.CreatePrcFile
                     (
                     cadDocument,
-                    inFileName,
+                    fileName,
                     exportOptions,
                     writeNamedViewpoints,
                     progressTracker,
