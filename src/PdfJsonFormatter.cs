@@ -208,10 +208,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				{
 				   // Exception here because Newtonsoft JSON.Net supports legacy NaN values by automatically
                    // converting them to "null" value. JS code expect them to still be NaN so just throwing an error here.
-					var stack = DescribeStack();
+					var stackDescription = DescribeStack();
 					throw new NaNInJsonException(
 						"Error when creating published data, could not write NaN value for identifier: \n" +
-							stack + "\n\n" );
+							stackDescription + "\n\n" );
 				}
 			}
 
@@ -398,13 +398,13 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 		private void AppendJsonApi(string jsFilename, string json, bool deprecated)
 		{
-			var jsonStream = GetJavascriptStream( jsFilename );
-			if (jsonStream == null)
+			var javascriptStream = GetJavascriptStream( jsFilename );
+			if (javascriptStream == null)
 			{
 				throw new Exception("The embedded javascript file " + jsFilename + " was not found for the specified JSON output format.");
 			}
 
-			using ( var reader = new StreamReader( jsonStream ) )
+			using ( var reader = new StreamReader( javascriptStream ) )
 			{
 				var idMap = new Regex( @" .*this.product = \{\};" );
 				var productMap = new Regex( @" .*this.product = data;" );
@@ -425,8 +425,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				{
 					spaces = spaces.Insert( spaces.Length, " " );
 				}
-				var tmp = "this.product = ";
-				WriteToStream( spaces + tmp );
+				WriteToStream( spaces + "this.product = " );
 				WriteToStream( json );
 				WriteToStream( "\r\n" + spaces + "};\r\n" );
 				if ( deprecated )

@@ -62,14 +62,14 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
             // Return the edited settings.
 
-            PdfTemplateSettings settingsCopy2 = settings;
+            PdfTemplateSettings editedSettings = settings;
 
             // Done with the form.
 
             form = null;
             settings = null;
 
-            return settingsCopy2;
+            return editedSettings;
         }
 
         #endregion
