@@ -74,7 +74,7 @@ namespace PdfExample
             var format = new PdfFileFormat();
             var preferences = (PdfExportPreferences)format.ExportPreferences;
             preferences.CreateAttributeXmlFile = args.Contains("--xml");
-            var template = args.Skip(2).FirstOrDefault(a => a.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase));
+            var template = args.Skip(2).FirstOrDefault(a => !a.Contains("=") && a.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase));
             if (template != null)
             {
                 preferences.TemplateSettings = new PdfTemplateSettings { TemplateFile = template };

@@ -189,49 +189,55 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 			// repair does file size check to see if a repair actually occurred. If not( and there were supposed to be some fonts unembedded) the pdf could not be repaired
 			string repairedFilePath;
 			var wasRepaired = false;
-			List<string> tempFilesToDelete;
-			RepairDocumentAsNecessary(documentPath, fontDirectories, out repairedFilePath, out wasRepaired, out tempFilesToDelete);
-			if (wasRepaired)
-			{
-				documentPath = repairedFilePath;
-			}
+			List<string> tempFilesToDelete = null;
 			System.Drawing.Bitmap returnBitmap;
 
-			using (new Datalogics.PDFL.Library(fontDirectories))
+			try
 			{
-				var doc = new Datalogics.PDFL.Document(documentPath);
-				truePageCount = doc.NumPages;
-				var page = doc.GetPage(0);
+				RepairDocumentAsNecessary(documentPath, fontDirectories, out repairedFilePath, out wasRepaired, out tempFilesToDelete);
+				if (wasRepaired)
+				{
+					documentPath = repairedFilePath;
+				}
+				using (new Datalogics.PDFL.Library(fontDirectories))
+				{
+					var doc = new Datalogics.PDFL.Document(documentPath);
+					truePageCount = doc.NumPages;
+					var page = doc.GetPage(0);
 
-				var convertedRectangle = GetImageRectangle(page, Datalogics.PDFL.PageRotation.Rotate0);
+					var convertedRectangle = GetImageRectangle(page, Datalogics.PDFL.PageRotation.Rotate0);
 
-				var convertedRectangleRotated = GetImageRectangle(page, page.Rotation);
+					var convertedRectangleRotated = GetImageRectangle(page, page.Rotation);
 
-				var rWidth = convertedRectangleRotated.Width;
-				var rHeight = convertedRectangleRotated.Height;
+					var rWidth = convertedRectangleRotated.Width;
+					var rHeight = convertedRectangleRotated.Height;
 
-				// Find the scale factor to get an output image that is at most 1024 pixels on a side
-				var maxDimension = 1024.0; //1024 was chosen since we never exceed this when extracting embedded pdf page jpegs
-				var scale = maxDimension / Math.Max(rWidth, rHeight); // the largest dimension of the page will get all the available pixel space with same aspect ratio
+					// Find the scale factor to get an output image that is at most 1024 pixels on a side
+					var maxDimension = 1024.0; //1024 was chosen since we never exceed this when extracting embedded pdf page jpegs
+					var scale = maxDimension / Math.Max(rWidth, rHeight); // the largest dimension of the page will get all the available pixel space with same aspect ratio
 
-				var width = (int)Math.Floor(scale * rWidth);
+					var width = (int)Math.Floor(scale * rWidth);
 
-				var height = (int)Math.Floor(scale * rHeight);
+					var height = (int)Math.Floor(scale * rHeight);
 
-				var smoothImageFlags = Datalogics.PDFL.SmoothFlags.Text | Datalogics.PDFL.SmoothFlags.Line | Datalogics.PDFL.SmoothFlags.Image;
-				var drawFlags = Datalogics.PDFL.DrawFlags.Printed | Datalogics.PDFL.DrawFlags.UseSpotColors | Datalogics.PDFL.DrawFlags.UseAlternateColors;
+					var smoothImageFlags = Datalogics.PDFL.SmoothFlags.Text | Datalogics.PDFL.SmoothFlags.Line | Datalogics.PDFL.SmoothFlags.Image;
+					var drawFlags = Datalogics.PDFL.DrawFlags.Printed | Datalogics.PDFL.DrawFlags.UseSpotColors | Datalogics.PDFL.DrawFlags.UseAlternateColors;
 
-				var thumbParams = new Datalogics.PDFL.PageImageParams(Datalogics.PDFL.ColorSpace.DeviceRGB, smoothImageFlags, width, height, scale, scale, drawFlags);
+					var thumbParams = new Datalogics.PDFL.PageImageParams(Datalogics.PDFL.ColorSpace.DeviceRGB, smoothImageFlags, width, height, scale, scale, drawFlags);
 
 
-				var image = page.GetImage(convertedRectangle, thumbParams);
-				returnBitmap = image.Bitmap;
+					var image = page.GetImage(convertedRectangle, thumbParams);
+					returnBitmap = image.Bitmap;
+					doc.Close();
 
+				}
 			}
-
-			foreach (var tempFileToDelete in tempFilesToDelete)
+			finally
 			{
-				CoreFileUtility.DeleteTemporaryFileWithRetry(tempFileToDelete);
+				foreach (var tempFileToDelete in tempFilesToDelete)
+				{
+					CoreFileUtility.DeleteTemporaryFileWithRetry(tempFileToDelete);
+				}
 			}
 			
 			return returnBitmap;

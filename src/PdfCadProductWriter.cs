@@ -1069,7 +1069,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 		{
 			if (image is null)
 			{
-				return "";
+				return null;
 			}
 
 			var fileName =

@@ -379,7 +379,7 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
         [Category("Appearance")]
         [DisplayName("GD&T Color")]
         [Description("The color of GD&T exported to the PDF.")]
-        [DefaultSettingValue("101010")]
+        [DefaultSettingValue("-15724528")]
         [UserScopedSetting]
         [Browsable(false)]
         public Color PmiColor

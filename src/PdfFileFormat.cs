@@ -56,20 +56,26 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             File.Delete(tempPrcFileName);
             File.Move(tempFileName, tempPrcFileName);
 
-            IOutputArgs outputArgs = CPdfLibrary.DumpEmbedded3dFiles(pdfFile, tempPrcFileName, "");
-
-            if (outputArgs.Success)
+            IOutputArgs outputArgs;
+            try
             {
-                outputArgs = ReadHoopsFile(tempPrcFileName, Selmevex.Core.Framework.Kernel.EInteropFormats.ePrcFormat, cadDocument, importActionId);                
-                Dictionary<CadDocBreadCrumbPath, Color4f> colors = (Dictionary<CadDocBreadCrumbPath, Color4f>)cadDocument.UnshelveTemporaryData();
+                outputArgs = CPdfLibrary.DumpEmbedded3dFiles(pdfFile, tempPrcFileName, "");
 
-                if (colors != null)
+                if (outputArgs.Success)
                 {
-                    cadDocument.GetProduct().ApplyOccurrenceOverrideColorMap(colors);
+                    outputArgs = ReadHoopsFile(tempPrcFileName, Selmevex.Core.Framework.Kernel.EInteropFormats.ePrcFormat, cadDocument, importActionId);                
+                    Dictionary<CadDocBreadCrumbPath, Color4f> colors = (Dictionary<CadDocBreadCrumbPath, Color4f>)cadDocument.UnshelveTemporaryData();
+
+                    if (colors != null)
+                    {
+                        cadDocument.GetProduct().ApplyOccurrenceOverrideColorMap(colors);
+                    }
                 }
             }
-
-            File.Delete(tempPrcFileName);
+            finally
+            {
+                File.Delete(tempPrcFileName);
+            }
             return outputArgs;
         }
 
@@ -154,80 +160,86 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             PdfExportPreferences exportOptions = (PdfExportPreferences)exportPreferences;
 
             string javascriptFilename = "";
-            string temporaryPrcFilename;
+            string temporaryPrcFilename = null;
 
             string templateFilename = null;
             string processedTemplateFileName = null;
             string xfaDataSets = "";
             string trackingId = null;
 
-            if (exportOptions.TemplateSettings != null)
+            try
             {
-                if (!String.IsNullOrEmpty(exportOptions.TemplateSettings.JavaScriptFile))
+                if (exportOptions.TemplateSettings != null)
                 {
-                    javascriptFilename = exportOptions.TemplateSettings.JavaScriptFile;
-
-                    if (!File.Exists(javascriptFilename))
-                        return new CoreOutputArgs { ErrorMessage = "Cannot find JavaScript file: " + javascriptFilename };
-                }
-
-                if (!String.IsNullOrEmpty(exportOptions.TemplateSettings.TemplateFile))
-                {
-                    templateFilename = exportOptions.TemplateSettings.TemplateFile;
-                    if (!File.Exists(templateFilename))
-                        return new CoreOutputArgs { ErrorMessage = "Cannot find template file: " + templateFilename };
-
-                    processedTemplateFileName = StaticPdf.ProcessStaticFields(cadDocument, templateFilename, out trackingId, exportOptions, pdfFilename);
-                    if (processedTemplateFileName != null)
+                    if (!String.IsNullOrEmpty(exportOptions.TemplateSettings.JavaScriptFile))
                     {
-                        templateFilename = processedTemplateFileName;
+                        javascriptFilename = exportOptions.TemplateSettings.JavaScriptFile;
+
+                        if (!File.Exists(javascriptFilename))
+                            return new CoreOutputArgs { ErrorMessage = "Cannot find JavaScript file: " + javascriptFilename };
                     }
 
-                    PdfInProcess.OverridePreferencesFromPdfTemplateScript(ref exportOptions);
+                    if (!String.IsNullOrEmpty(exportOptions.TemplateSettings.TemplateFile))
+                    {
+                        templateFilename = exportOptions.TemplateSettings.TemplateFile;
+                        if (!File.Exists(templateFilename))
+                            return new CoreOutputArgs { ErrorMessage = "Cannot find template file: " + templateFilename };
 
+                        processedTemplateFileName = StaticPdf.ProcessStaticFields(cadDocument, templateFilename, out trackingId, exportOptions, pdfFilename);
+                        if (processedTemplateFileName != null)
+                        {
+                            templateFilename = processedTemplateFileName;
+                        }
+
+                        PdfInProcess.OverridePreferencesFromPdfTemplateScript(ref exportOptions);
+
+                    }
                 }
-            }
 
-            if (PdfTemplateWants3DPrcData(templateFilename) && cadDocument.GetProduct().RootOccurrenceForExport != null)
-            {
-                progressTracker.SetStatus("Exporting geometry to PDF '" + pdfFilename + "'");
-
-                WriteTemporaryPrcFile(exportOptions, cadDocument, out temporaryPrcFilename, progressTracker.CreateSubtracker(), exportActionId).MergeResult(outputArgs);
-
-            }
-            else
-                temporaryPrcFilename = "";
-
-            progressTracker.FinishedItem();
-
-
-
-            progressTracker.SetStatus("Exporting non-geometry data to PDF '" + pdfFilename + "'");
-            if (outputArgs.Success && exportOptions.CreateAttributeXmlFile)
-                CreateXmlReportFile(pdfFilename, cadDocument).MergeResult(outputArgs);
-
-            if (outputArgs.Success && !String.IsNullOrEmpty(templateFilename))
-                CreateXmlXfaDatasets(exportOptions, cadDocument, out xfaDataSets).MergeResult(outputArgs);
-
-            if (outputArgs.Success)
-                WritePdfFile(pdfFilename, cadDocument, javascriptFilename, temporaryPrcFilename, templateFilename, xfaDataSets, exportOptions, progressTracker.CreateSubtracker()).MergeResult(outputArgs);
-
-
-            if (outputArgs.Success && exportOptions.DocumentProperties != null && exportOptions.DocumentProperties.Count > 0)
-            {
-                progressTracker.SetStatus("Writing document properties...");
-
-                foreach (var namedValuePair in exportOptions.DocumentProperties)
+                if (PdfTemplateWants3DPrcData(templateFilename) && cadDocument.GetProduct().RootOccurrenceForExport != null)
                 {
-                    AddOrUpdateProperty(pdfFilename, new PdfProperty(namedValuePair.Name, namedValuePair.Value));
+                    progressTracker.SetStatus("Exporting geometry to PDF '" + pdfFilename + "'");
+
+                    WriteTemporaryPrcFile(exportOptions, cadDocument, out temporaryPrcFilename, progressTracker.CreateSubtracker(), exportActionId).MergeResult(outputArgs);
+
+                }
+                else
+                    temporaryPrcFilename = "";
+
+                progressTracker.FinishedItem();
+
+
+
+                progressTracker.SetStatus("Exporting non-geometry data to PDF '" + pdfFilename + "'");
+                if (outputArgs.Success && exportOptions.CreateAttributeXmlFile)
+                    CreateXmlReportFile(pdfFilename, cadDocument).MergeResult(outputArgs);
+
+                if (outputArgs.Success && !String.IsNullOrEmpty(templateFilename))
+                    CreateXmlXfaDatasets(exportOptions, cadDocument, out xfaDataSets).MergeResult(outputArgs);
+
+                if (outputArgs.Success)
+                    WritePdfFile(pdfFilename, cadDocument, javascriptFilename, temporaryPrcFilename, templateFilename, xfaDataSets, exportOptions, progressTracker.CreateSubtracker()).MergeResult(outputArgs);
+
+
+                if (outputArgs.Success && exportOptions.DocumentProperties != null && exportOptions.DocumentProperties.Count > 0)
+                {
+                    progressTracker.SetStatus("Writing document properties...");
+
+                    foreach (var namedValuePair in exportOptions.DocumentProperties)
+                    {
+                        if (!AddOrUpdateProperty(pdfFilename, new PdfProperty(namedValuePair.Name, namedValuePair.Value)))
+                            new CoreOutputArgs { ErrorMessage = "Cannot write document property: " + namedValuePair.Name }.MergeResult(outputArgs);
+                    }
                 }
             }
+            finally
+            {
+                if (!String.IsNullOrEmpty(temporaryPrcFilename))
+                    File.Delete(temporaryPrcFilename);
 
-            if (!String.IsNullOrEmpty(temporaryPrcFilename))
-                File.Delete(temporaryPrcFilename);
-
-            if (processedTemplateFileName != null)
-                File.Delete(processedTemplateFileName);
+                if (processedTemplateFileName != null)
+                    File.Delete(processedTemplateFileName);
+            }
 
             progressTracker.FinishedItem();
             

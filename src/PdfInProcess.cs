@@ -48,9 +48,14 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             var shelf = (PrcShelveData)inCadDoc.UnshelveTemporaryData();
             string jsFile = PrepareJavaScriptFile(inCadDoc, inJavaScriptFile, inputPrcFile, false, preferences, shelf);
 
-            outputArgs = CPdfLibrary.WriteToPdfFile(inCadDoc, inputPrcFile, jsFile, targetPdfFile, preferences, progressTracker.CreateSubtracker(), shelf.GuidNameMap);
-
-            File.Delete(jsFile);
+            try
+            {
+                outputArgs = CPdfLibrary.WriteToPdfFile(inCadDoc, inputPrcFile, jsFile, targetPdfFile, preferences, progressTracker.CreateSubtracker(), shelf.GuidNameMap);
+            }
+            finally
+            {
+                File.Delete(jsFile);
+            }
 
             return outputArgs;
         }
@@ -112,16 +117,21 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
             progressTracker.FinishedItem();
 
             progressTracker.SetStatus("Preparing view images");
-            using (var imageGenerator = (acroData.ImageWidth == 0 || acroData.TemplateType == ETemplateTypes.Form) ? null : new ViewImageGenerator(true, acroData.ImageWidth, acroData.ImageHeight, acroData.ImageBackground, preferences.CrossSectionCapColor, false, cadDocument))
+            try
             {
-                acroData.ViewImageGenerator = imageGenerator;
+                using (var imageGenerator = (acroData.ImageWidth == 0 || acroData.TemplateType == ETemplateTypes.Form) ? null : new ViewImageGenerator(true, acroData.ImageWidth, acroData.ImageHeight, acroData.ImageBackground, preferences.CrossSectionCapColor, false, cadDocument))
+                {
+                    acroData.ViewImageGenerator = imageGenerator;
 
-                var guidNameMap = inputPrcFile == "" ? null : shelf.GuidNameMap;
-                outputArgs = CPdfLibrary.WritePdfWithTemplate(cadDocument, inputPrcFile, jsFile, targetPdfFile,
-                preferences, xfaDataSets, selmevexCoreDataJavascriptString, acroData, progressTracker.CreateSubtracker(), guidNameMap);
+                    var guidNameMap = inputPrcFile == "" ? null : shelf.GuidNameMap;
+                    outputArgs = CPdfLibrary.WritePdfWithTemplate(cadDocument, inputPrcFile, jsFile, targetPdfFile,
+                    preferences, xfaDataSets, selmevexCoreDataJavascriptString, acroData, progressTracker.CreateSubtracker(), guidNameMap);
+                }
             }
-
-            File.Delete(jsFile);
+            finally
+            {
+                File.Delete(jsFile);
+            }
 
             progressTracker.FinishedItem();
             return outputArgs;
@@ -466,8 +476,10 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
         public static void StreamToWriter(Stream stream, TextWriter writer)
         {
-            StreamReader reader = new StreamReader(stream);
-            writer.WriteLine(reader.ReadToEnd());
+            using (StreamReader reader = new StreamReader(stream))
+            {
+                writer.WriteLine(reader.ReadToEnd());
+            }
         }
 
         public static void AppendJavascriptToWriter(TextWriter writer, string jsFileName)

@@ -119,6 +119,11 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 					warning += interpreter.Warning;
 				}
 			}
+			catch
+			{
+				File.Delete(tempTemplateFile);
+				throw;
+			}
 			finally
 			{
 				foreach (var generator in imageGenerators.Values)
@@ -1279,6 +1284,8 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 				bitmapImage.BeginInit();
 				bitmapImage.StreamSource = memStream;
 				bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+				//This is an important step - see https://stackoverflow.com/questions/38109797/wpf-jpegbitmapdecoder-losing-image-pixels-at-narrow-image-edges
+				bitmapImage.DecodePixelWidth = bitmap.Width;
 				bitmapImage.EndInit();
 			}
 
@@ -1286,8 +1293,6 @@ namespace Selmevex.Core.Component.Cad.Implementation.Formats
 
 			greyScaleImage.BeginInit();
 
-			//This is an important step - see https://stackoverflow.com/questions/38109797/wpf-jpegbitmapdecoder-losing-image-pixels-at-narrow-image-edges
-			bitmapImage.DecodePixelWidth = bitmap.Width;
 			greyScaleImage.Source = bitmapImage;
 			greyScaleImage.DestinationFormat = System.Windows.Media.PixelFormats.Gray4;
 

@@ -50,6 +50,11 @@ namespace Selmevex.Pdf.Tests
                 Assert.Equal(Color.White.ToArgb(), bitmap.GetPixel(100, 100).ToArgb());
             }
             Assert.Equal(repairFiles, Directory.GetFiles(Path.GetTempPath(), "*Repaired*").Length);
+
+            // A damaged file fails, and its repaired copy goes too.
+            File.WriteAllText(path, "not a PDF");
+            Assert.ThrowsAny<Exception>(() => new DocToImage().GetFirstPageImage(fonts.GetCompletePdfLibraryFontPath() + ";" + fonts.GetCompletePdfLibraryFontCMapPath(), path, out _));
+            Assert.Equal(repairFiles, Directory.GetFiles(Path.GetTempPath(), "*Repaired*").Length);
             File.Delete(path);
         }
 

@@ -18,6 +18,7 @@ namespace Selmevex.Pdf.Tests
             var preferences = new PdfExportPreferences();
 
             Assert.Equal(Color.FromArgb(-3613456).ToArgb(), preferences.SceneBackgroundColor.ToArgb());
+            Assert.Equal(255, preferences.PmiColor.A);
             Assert.Equal(EGdtFillStyle.FillAndOutline, preferences.GdtFillStyle);
             Assert.Equal(PdfLengthUnit.Millimeter, preferences.DisplayUnits);
             Assert.Equal(0.00001, preferences.NudgeClipPlaneOffset);

@@ -8,6 +8,9 @@ using Selmevex.Core.Component.Cad.Implementation.Formats;
 using Selmevex.Core.Framework.Utility;
 using Xunit;
 
+// Tests count the temporary files in the shared temporary folder, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Selmevex.Pdf.Tests
 {
     /// <summary>
@@ -108,9 +111,28 @@ namespace Selmevex.Pdf.Tests
         [InlineData("{{{Part.Name}}}|{{{Part.Name}}}\rTotal|Sum STYLE=\"{{{'color: red'}}}\"", "Dynamic styles are not allowed in column headers.")]
         public void FieldErrorsNameTheFieldAndMarkTheSource(string value, string message)
         {
+            var temporaryFiles = TemporaryFileCount();
+
             var exception = Assert.Throws<Exception>(() => Fill(LoadModel(1), out _, Text("Broken", 100, 100, value)));
 
             Assert.Equal("Error in PDF template field named 'Broken'.\n" + message, exception.Message);
+            Assert.Equal(temporaryFiles, TemporaryFileCount());
+        }
+
+        [Fact]
+        public void ExportThatFailsAfterFillingTheTemplateLeavesNoTemporaryFile()
+        {
+            var format = new PdfFileFormat();
+            var preferences = (PdfExportPreferences)format.ExportPreferences;
+            preferences.CreateAttributeXmlFile = true;
+            preferences.TemplateSettings = new PdfTemplateSettings { TemplateFile = WriteTemplate(new[] { Text("Title", 50, 20, "{{{Model.Name}}}") }) };
+            var temporaryFiles = TemporaryFileCount();
+
+            var result = format.WriteDocument(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "out.pdf"), LoadModel(1), 1, new ProgressTracker(), out _);
+
+            Assert.False(result.Success);
+            Assert.Contains("out.xml", result.ErrorMessage);
+            Assert.Equal(temporaryFiles, TemporaryFileCount());
         }
 
         private static string Fill(CadDocument model, out string warning, params (string Name, string Type, double Top, double Height, string Value)[] fields)
@@ -180,6 +202,11 @@ namespace Selmevex.Pdf.Tests
             File.WriteAllText(path, "<model name=\"Gearbox\"><assembly name=\"Gearbox\">" + string.Concat(parts) +
                 "</assembly><view name=\"Front\" position=\"0,0,1\" target=\"0,0,0\" up=\"0,1,0\"/></model>");
             return CadDocument.Load(path);
+        }
+
+        private static int TemporaryFileCount()
+        {
+            return Directory.GetFiles(Path.GetTempPath(), "tmp*.tmp").Length;
         }
 
         private static string[][] PageWords(string pdfFile)
