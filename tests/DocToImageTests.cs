@@ -40,9 +40,10 @@ namespace Selmevex.Pdf.Tests
             }
             var fonts = new DynamicThirdPartyPathUpdater();
             fonts.Update();
+            var fontList = fonts.GetCompletePdfLibraryFontPath() + ";" + fonts.GetCompletePdfLibraryFontCMapPath();
             var repairFiles = Directory.GetFiles(Path.GetTempPath(), "*Repaired*").Length;
 
-            using (var bitmap = new DocToImage().GetFirstPageImage(fonts.GetCompletePdfLibraryFontPath() + ";" + fonts.GetCompletePdfLibraryFontCMapPath(), path, out var pageCount))
+            using (var bitmap = new DocToImage().GetFirstPageImage(fontList, path, out var pageCount))
             {
                 Assert.Equal(2, pageCount);
                 Assert.Equal(new Size(1024, 512), bitmap.Size);
@@ -53,7 +54,7 @@ namespace Selmevex.Pdf.Tests
 
             // A damaged file fails, and its repaired copy goes too.
             File.WriteAllText(path, "not a PDF");
-            Assert.ThrowsAny<Exception>(() => new DocToImage().GetFirstPageImage(fonts.GetCompletePdfLibraryFontPath() + ";" + fonts.GetCompletePdfLibraryFontCMapPath(), path, out _));
+            Assert.ThrowsAny<Exception>(() => new DocToImage().GetFirstPageImage(fontList, path, out _));
             Assert.Equal(repairFiles, Directory.GetFiles(Path.GetTempPath(), "*Repaired*").Length);
             File.Delete(path);
         }
